@@ -238,7 +238,7 @@ public sealed class DriverMaintenanceService
         return matches.OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
-    private static List<string> GetDriverStoreDirectories()
+    internal static List<string> GetDriverStoreDirectories()
     {
         var repository = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "DriverStore", "FileRepository");
         if (!Directory.Exists(repository))

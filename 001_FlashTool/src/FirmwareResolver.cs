@@ -94,7 +94,7 @@ public static class FirmwareResolver
     public static async Task<string> ComputeSha256HexAsync(string filePath)
     {
         using var sha = SHA256.Create();
-        await using var fs = File.OpenRead(filePath);
+        using var fs = File.OpenRead(filePath);
         var hash = await sha.ComputeHashAsync(fs);
         // Always lower-case hex, 64 characters for SHA-256.
         return Convert.ToHexString(hash).ToLowerInvariant();

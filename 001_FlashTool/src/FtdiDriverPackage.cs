@@ -11,9 +11,9 @@ namespace FlashTool
         string Summary,
         string Detail,
         DriverMaintenanceTone Tone,
-        string ActionLabel,
-        string ActionValue,
-        bool ActionEnabled);
+        string? ActionLabel = null,
+        string? ActionValue = null,
+        bool ActionEnabled = false);
 
     public sealed record DriverMaintenanceSuggestionViewModel(
         string Id,
@@ -22,18 +22,18 @@ namespace FlashTool
         DriverMaintenanceTone Tone,
         string ActionLabel,
         string ActionValue,
-        bool Primary);
+        bool Primary = false);
 
     /// <summary>
-    /// IsActive and IsCompleted are independent flags; nothing here prevents both being true.
+    /// IsCurrent and IsComplete are independent flags; nothing here prevents both being true.
     /// </summary>
     public sealed record DriverMaintenanceGuideStepViewModel(
         int Number,
         string Title,
         string Detail,
-        bool IsActive,
-        bool IsCompleted,
+        bool IsCurrent,
+        bool IsComplete,
         string ActionLabel,
-        string ActionValue,
+        string ActionTarget,
         bool ActionEnabled);
 }

@@ -46,6 +46,7 @@ public sealed class LogView : IDisposable
         public string? Title { get; set; }
         public LogView.Level Status { get; set; } = LogView.Level.Info;
         public bool Collapsed { get; set; } = false;
+        public bool Collapsible { get; set; } = true;
 
         /// <summary>
         /// Number of items already handled by Render; items that arrive while the section is
@@ -171,11 +172,12 @@ public sealed class LogView : IDisposable
     public void Log(LogView.Level level, string message)
         => LogToSection(null, level, message);
 
-    public void BeginSection(string id, string title, bool collapsed = false)
+    public void BeginSection(string id, string title, bool collapsed = false, bool collapsible = true)
     {
         var s = GetOrCreateSection(id);
         s.Title = title;
-        s.Collapsed = collapsed;
+        s.Collapsed = collapsed && collapsible;
+        s.Collapsible = collapsible;
         ScheduleRender();
     }
 
@@ -184,7 +186,7 @@ public sealed class LogView : IDisposable
         var s = GetOrCreateSection(id);
 
         // Collapsing only happens if the status was set to Ok beforehand through SetSectionStatus.
-        if (collapseIfSuccess && AutoCollapseOnSuccess && s.Status == LogView.Level.Ok)
+        if (collapseIfSuccess && AutoCollapseOnSuccess && s.Collapsible && s.Status == LogView.Level.Ok)
             s.Collapsed = true;
 
         ScheduleRender();
@@ -194,7 +196,7 @@ public sealed class LogView : IDisposable
     {
         var s = GetOrCreateSection(id);
         s.Status = status;
-        if (AutoCollapseOnSuccess && status == LogView.Level.Ok) s.Collapsed = true;
+        if (AutoCollapseOnSuccess && s.Collapsible && status == LogView.Level.Ok) s.Collapsed = true;
         ScheduleRender();
     }
 
@@ -459,7 +461,7 @@ public sealed class LogView : IDisposable
         if (_lineToSectionId.TryGetValue(lineIndex, out var sectionId))
         {
             var s = _sections.FirstOrDefault(x => x.Id == sectionId);
-            if (s is null) return;
+            if (s is null || !s.Collapsible) return;
             s.Collapsed = !s.Collapsed;
             ScheduleRender();
         }

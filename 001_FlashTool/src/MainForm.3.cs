@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using FlashTool.Models;
 using FlashTool.Services;
 
 namespace FlashTool
@@ -805,7 +804,7 @@ namespace FlashTool
                     Width = 200,
                     Height = 35,
                     Anchor = AnchorStyles.Bottom | AnchorStyles.Left,
-                    BackColor = result.Severity >= DriverDiagnostic.SeverityLevel.High ? Color.OrangeRed : Color.Orange,
+                    BackColor = result.Severity >= DriverDiagnostic.DiagnosticSeverity.High ? Color.OrangeRed : Color.Orange,
                     ForeColor = Color.White,
                     Enabled = result.IsObsoleteDriverSuspected
                 };

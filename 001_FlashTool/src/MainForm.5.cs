@@ -777,10 +777,10 @@ namespace FlashTool
             // Without a Content-Length, total is -1 and no progress is reported until the final
             // 100. Example: 50 MB read of 200 MB gives 25.
             var total = resp.Content.Headers.ContentLength ?? -1L;
-            await using var input = await resp.Content.ReadAsStreamAsync();
+            using var input = await resp.Content.ReadAsStreamAsync();
             // If the download is interrupted, the partial file stays in the cache; the next call
             // hashes it, and when a hash is configured it fails and gets deleted.
-            await using var output = File.Create(filePath);
+            using var output = File.Create(filePath);
 
             var buf = new byte[131_072];
             long readTotal = 0;
@@ -815,7 +815,7 @@ namespace FlashTool
                 return true;
 
             using var sha = SHA256.Create();
-            await using var fs = File.OpenRead(filePath);
+            using var fs = File.OpenRead(filePath);
             var hash = Convert.ToHexString(await sha.ComputeHashAsync(fs)).ToLowerInvariant();
             // The expected value is trimmed and lowercased, so uppercase or padded hex digests in
             // the manifest still match.

@@ -1,4 +1,5 @@
 using System;
+using static FlashTool.ComPortSource;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;

@@ -259,6 +259,8 @@ public partial class MainForm : Form
 
                 BeginInvoke(new Action(() =>
                 {
+                    _firmwareOk = true;
+                    _firmwareDetail = Path.GetFileName(_downloadedFirmwarePath);
                     SetBadge(lblBadgeFirmware, UiBadgeState.Ok, "📦 Firmware : OK");
                     SetBadge(lblBadgeReady, UiBadgeState.Ok, "✅ Prêt : OUI");
                     AppendLog("✅ Firmware validé.");
@@ -272,6 +274,7 @@ public partial class MainForm : Form
             {
                 BeginInvoke(new Action(() =>
                 {
+                    _firmwareOk = false;
                     SetBadge(lblBadgeFirmware, UiBadgeState.Error, "📦 Firmware : ERREUR");
                     SetBadge(lblBadgeReady, UiBadgeState.Error, "✅ Prêt : NON");
                     AppendLog("❌ Firmware invalide: " + ex.Message);
@@ -465,7 +468,7 @@ public partial class MainForm : Form
 
         // While the drivers are not confirmed current, the summary stays as is, so the driver path
         // of the diagnosis can act on it.
-        if (driverCheck.Action != DriverVersionAction.AlreadyUpToDate)
+        if (driverCheck.Action != DriverUpdateAction.None)
         {
             return summary;
         }

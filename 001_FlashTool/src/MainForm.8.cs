@@ -1,4 +1,5 @@
 using System;
+using static FlashTool.ComPortSource;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -110,6 +111,17 @@ btnExportDiagnostic.Click += async (_, _) => await DoExportDiagnosticAsync();
             MakeLabelBadge(lblBadgeDrivers);
             MakeLabelBadge(lblBadgeFirmware);
             MakeLabelBadge(lblBadgeReady);
+
+            // The chips sit two per row in the right column of the flash header.
+            var badges = new FlowLayoutPanel { Size = new Size(2 * 274, 2 * 30), Margin = new Padding(0), WrapContents = true };
+            foreach (var badge in new[] { lblBadgePhone, lblBadgeDrivers, lblBadgeFirmware, lblBadgeReady })
+            {
+                badge.Width = 270;
+                badge.Margin = new Padding(4, 2, 0, 2);
+                badge.AutoEllipsis = true;
+                badges.Controls.Add(badge);
+            }
+            panelFlashHeaderRight.Controls.Add(badges);
 
             // Cacher les labels techniques anciens (utilisateur non-tech)
             lblPhoneStatus.Visible = false;

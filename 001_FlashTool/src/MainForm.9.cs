@@ -21,7 +21,7 @@ namespace FlashTool
         /// Lists the ports scoring below MinFlashPortScore, with the reason for each, highest score
         /// first and then by name ignoring case. Ports that pass the threshold are left out.
         /// </summary>
-        private List<(string Name, string Friendly, int Score, string Reason)> BuildRejectedPortEntries(Dictionary<string, string> ports)
+        private List<(string Com, string Friendly, int Score, string Reason)> BuildRejectedPortEntries(Dictionary<string, string> ports)
         {
             return ports
                 .Select(kv =>
@@ -666,7 +666,7 @@ namespace FlashTool
             _driverVersionObsolete = versionObsolete;
 
             var driverBadge = driversInstalled
-                ? (versionObsolete ? UiBadgeState.Warning : UiBadgeState.Success)
+                ? (versionObsolete ? UiBadgeState.Warn : UiBadgeState.Ok)
                 : UiBadgeState.Error;
             string driverText = driversInstalled
                 ? (versionObsolete ? "🧩 Pilotes : OBSOLÈTES" : "🧩 Pilotes : OK")

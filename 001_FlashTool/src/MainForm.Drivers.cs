@@ -123,7 +123,7 @@ namespace FlashTool
             // The cache is cleared first so that the UI refresh and the version check below read
             // the driver state as it is after the install, not a value from before it.
             DriverDetector.InvalidateCache();
-            UpdateDriversUI(forceRecheck: true);
+            UpdateDriversUI(forceFresh: true);
 
             if (success)
             {
@@ -258,9 +258,9 @@ namespace FlashTool
                     AppendDriverMaintenanceLog("   Étape 1/3: snapshot avant modification", false);
                     AppendDriverMaintenanceLog("   Étape 2/3: réinstallation des INF", false);
                     AppendDriverMaintenanceLog("   Étape 3/3: revalidation automatique", false);
-                    // forceReinstall: true makes the installer reinstall even when drivers are
+                    // force: true makes the installer reinstall even when drivers are
                     // already present.
-                    success = await installer.InstallAsync(forceReinstall: true);
+                    success = await installer.InstallAsync(force: true);
                 }
                 catch (OperationCanceledException)
                 {

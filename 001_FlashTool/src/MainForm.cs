@@ -1,4 +1,3 @@
-using FlashTool.Flash.Protocols;
 using FlashTool.Services;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.WinForms;

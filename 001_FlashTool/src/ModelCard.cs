@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace FlashTool
@@ -152,6 +153,30 @@ namespace FlashTool
 
             foreach (var c in new Control[] { this, _layout, _pic, _lblTitle, _lblSub, _lblFw })
                 c.Click += (_, _) => Selected?.Invoke(this);
+        }
+
+        /// <summary>
+        /// Card for a manifest target: shows its texts and hands the target to onSelected each
+        /// time the card is selected.
+        /// </summary>
+        public ModelCard(TargetInfo target, Func<TargetInfo, Task> onSelected)
+            : this(target.Id, target.Label)
+        {
+            string firmware = string.IsNullOrWhiteSpace(target.Firmware?.Version) ? "" : $"Firmware {target.Firmware!.Version}";
+            SetTexts(target.Label, target.Project, firmware);
+            Selected += card => onSelected(target);
+        }
+
+        public int MarginRight
+        {
+            get => Margin.Right;
+            set => Margin = new Padding(Margin.Left, Margin.Top, value, Margin.Bottom);
+        }
+
+        public int MarginBottom
+        {
+            get => Margin.Bottom;
+            set => Margin = new Padding(Margin.Left, Margin.Top, Margin.Right, value);
         }
 
         protected override void OnControlAdded(ControlEventArgs e)

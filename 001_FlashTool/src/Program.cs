@@ -177,7 +177,7 @@ public sealed class DebugForm : System.Windows.Forms.Form
                 if (ctx.DetectedComPort != null)
                     Append($"[*] Using detected port: {ctx.DetectedComPort}");
 
-                 await _runner.RunAsync(ctx.CmdDloaderExe, ctx.FirmwarePath, comPortNum, timeoutSeconds: 600);
+                 await _runner.RunAsync(ctx.CmdDloaderExe, ctx.FirmwarePath, comPortNum, timeoutSec: 600);
                 // The runner's task and the completion callback are separate signals. Awaiting
                 // both means the result fields are set before they are printed.
                 await tcs.Task;

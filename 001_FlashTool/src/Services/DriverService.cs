@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Threading;
+using Timer = System.Threading.Timer;
 using System.Threading.Tasks;
 
 namespace FlashTool.Services

@@ -1,4 +1,5 @@
 using System;
+using static FlashTool.ComPortSource;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Versioning;
