@@ -179,6 +179,10 @@ namespace FlashTool
             this.panelSelectContent.Padding = new Padding(0);
             this.panelSelectContent.Name = "panelSelectContent";
             this.panelSelect.Controls.Add(this.panelSelectContent);
+            // Docking runs from the last control to the first: the header docks first at the top,
+            // the model grid last so it fills what is left.
+            this.panelSelectContent.BringToFront();
+            this.panelSelectHeader.SendToBack();
 
             // Logo ZALVEVEX SELECT (colonne gauche)
             this.picLogoZalvevexSelect.Dock = DockStyle.None;
@@ -406,6 +410,7 @@ namespace FlashTool
             // Réorganiser: d'abord stepper dessous puis header modèle au-dessus (pour éviter chevauchement)
             this.panelFlash.Controls.Add(this.panelFlashHeaderLayout);
             this.panelFlash.Controls.Add(this.panelStepper);
+            this.panelFlashHeaderLayout.SendToBack();
 
             // Détails techniques repliés par défaut
             this.splitMain.Panel2Collapsed = true;

@@ -379,6 +379,7 @@ namespace FlashTool
             {
                 if (index >= targets.Count)
                 {
+                    _targetsRenderTimer?.Stop();
                     _executionLogger?.Info($"[STARTUP] Cards créées: {targets.Count} en {targetsSw.ElapsedMilliseconds} ms");
                     return;
                 }
@@ -392,6 +393,7 @@ namespace FlashTool
 
                 flowModels.Controls.Add(card);
                 index++;
+                ApplySelectV2Layout();
 
                 string imageUrl = Path.Combine("Assets", target.ImageUrl);
                 // Image loading is started without waiting, so adding a card never blocks on file
@@ -405,8 +407,7 @@ namespace FlashTool
             if (index < targets.Count)
             {
                 _targetsRenderTimer = new System.Windows.Forms.Timer { Interval = 15 };
-                // The timer is not stopped after the last card: later ticks only repeat the
-                // end-of-list log.
+                // The tick after the last card stops the timer and logs the total.
                 _targetsRenderTimer.Tick += (_, __) => AddNextCard();
                 _targetsRenderTimer.Start();
             }

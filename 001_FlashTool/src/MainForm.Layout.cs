@@ -198,7 +198,9 @@ namespace FlashTool
 
             int rows = cards.Count == 0 ? 1 : (cards.Count + cols - 1) / cols;
             int cellH = cardH + (cards.Count > 0 ? cards[0].Margin.Vertical : Gap);
-            flowModels.Size = new Size(cols * (cardW + margin), rows * cellH);
+            // The slack keeps the last card of a row from wrapping when the panel reserves room
+            // for its scroll bar.
+            flowModels.Size = new Size(cols * (cardW + margin) + SystemInformation.VerticalScrollBarWidth, rows * cellH);
             flowModels.Location = new Point(Math.Max(Gap, (panelSelectContent.ClientSize.Width - flowModels.Width) / 2), Gap);
             flowModels.ResumeLayout();
         }
