@@ -81,8 +81,8 @@ namespace FlashTool
                     var exitedTask = Task.Run(() => _process.WaitForExit(timeoutSec * 1000 + 5000), ct);
 
                     // The delay task never finishes unless ct is cancelled. So cancellation also
-                    // lands in the else branch below and is reported as "Timeout" after killing
-                    // the process, rather than throwing.
+                    // lands in the else branch below, which kills the process and then throws
+                    // OperationCanceledException instead of reporting a timeout.
                     var completed = await Task.WhenAny(exitedTask, Task.Delay(Timeout.Infinite, ct));
 
                     if (completed == exitedTask && _process.HasExited)
@@ -157,6 +157,7 @@ namespace FlashTool
                     else
                     {
                         try { _process.Kill(true); } catch { }
+                        ct.ThrowIfCancellationRequested();
                         // int.MinValue stands for "no exit code", because the process was killed
                         // before it exited.
                         var timeoutInfo = BuildExecutionInfo(false, $"Timeout ({timeoutSec}s)", null, null, true, _stdout.ToString(), int.MinValue);
