@@ -218,8 +218,13 @@ namespace FlashTool
 
         // ================== DETAILS PANE ==================
 
+        /// <summary>
+        /// The details pane always offers its actions row, so "Retour" is reachable before a
+        /// flash too; the diagnostic buttons in it follow SetDetailsActionsVisible.
+        /// </summary>
         private void InitDetailsPanel()
         {
+            panelFlashActions.Visible = true;
             splitMain.Panel2Collapsed = !_detailsOpen;
             linkToggleDetails.Text = _detailsOpen ? "▾ Masquer détails techniques" : "▸ Voir détails techniques";
         }
@@ -248,7 +253,8 @@ namespace FlashTool
 
         private void SetDetailsActionsVisible(bool visible)
         {
-            panelFlashActions.Visible = visible;
+            btnExportDiagnostic.Visible = visible;
+            btnCopyLastResult.Visible = visible;
         }
 
         // ================== DEPENDENCY PROGRESS ==================
