@@ -209,7 +209,9 @@ internal static class Program
 
             splash.SetMessage("Validation du runtime installe...");
             // Re-checks the folders so a reported success that installed nothing still fails.
-            return IsWindowsDesktopRuntimeInstalled();
+            return IsWindowsDesktopRuntimeInstalled()
+                ? true
+                : throw new InvalidOperationException("Le runtime .NET Desktop 8 reste introuvable apres l'installation.");
         }
         catch (Exception ex)
         {
