@@ -138,7 +138,9 @@ namespace FlashTool
             }
             else
             {
+                var package = DriverPackageVerifier.CheckPackage(_paths.DriversRoot);
                 MessageBox.Show(this, "⚠️ Installation terminée mais les drivers n'ont pas pu être vérifiés.\n\n" +
+                    (package.IsValid ? "" : string.Join("\n", package.Errors) + "\n\n") +
                     "Le package source ou la version active Windows n'ont pas passé la double vérification.\n\n" +
                     "Si le problème persiste, lancez d'abord un audit drivers, puis redémarrez l'ordinateur et réessayez.",
                     "Vérification incomplète", MessageBoxButtons.OK, MessageBoxIcon.Warning);

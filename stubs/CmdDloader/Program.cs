@@ -4,6 +4,8 @@
 // writes it), prints the lines the program parses and ends with "Download Result = Passed" (exit 0)
 // or "Download Result = Failed; Error Message = <reason>" (exit 1). -Timeout is accepted only: the
 // runner enforces it by killing the process.
+// A .pac whose text holds STARTUP-FAIL makes it crash at startup as the real engine does on a broken
+// PC (old driver, missing VC++ runtime): it prints "Startup Fail" and exits with 0xC0000005.
 using FlashTool;
 using Microsoft.Win32;
 
@@ -33,6 +35,11 @@ internal static class Program
         {
             if (file.Length == 0)
                 return Fail("Bad header: packet is empty");
+            if (File.ReadAllText(pac).Contains("STARTUP-FAIL"))
+            {
+                Console.WriteLine("Startup Fail");
+                return unchecked((int)0xC0000005);
+            }
 
             // The engine waits a little for the phone to show up, as after a replug.
             var phone = FindPhone(portNumber);
