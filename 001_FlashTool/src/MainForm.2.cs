@@ -457,7 +457,6 @@ namespace FlashTool
             this.linkToggleDetails.Text = "▸ Voir détails techniques";
             this.linkToggleDetails.AutoSize = true;
             this.linkToggleDetails.Dock = DockStyle.Top;
-            this.linkToggleDetails.Padding = new Padding(0, 16, 0, 0);
             this.linkToggleDetails.TextAlign = ContentAlignment.TopLeft;
             this.panelHeroCard.Controls.Add(this.linkToggleDetails);
 

@@ -3,7 +3,8 @@
 // the phone on COMn (0 = any) in the registry the program reads (ComPortSource; the phone stand-in
 // writes it), prints the lines the program parses and ends with "Download Result = Passed" (exit 0)
 // or "Download Result = Failed; Error Message = <reason>" (exit 1). -Timeout is accepted only: the
-// runner enforces it by killing the process.
+// runner enforces it by killing the process. As the engine does, it keeps each run's lines in a
+// log under Log/<yyyy_MM_dd>/ beside it (Bin/Log, which the diagnostic export collects).
 // A .pac whose text holds STARTUP-FAIL makes it crash at startup as the real engine does on a broken
 // PC (old driver, missing VC++ runtime): it prints "Startup Fail" and exits with 0xC0000005.
 using FlashTool;
@@ -18,6 +19,10 @@ internal static class Program
 
     private static int Main(string[] args)
     {
+        var logDir = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Log", DateTime.Now.ToString("yyyy_MM_dd")));
+        using var log = new StreamWriter(Path.Combine(logDir.FullName, $"CmdDloader_{DateTime.Now:HHmmss_fff}.log")) { AutoFlush = true };
+        Console.SetOut(new Tee(Console.Out, log));
+
         var pac = Arg(args, "-Pac");
         int.TryParse(Arg(args, "-Port"), out var portNumber);
 
@@ -112,6 +117,12 @@ internal static class Program
         }
 
         return null;
+    }
+
+    private sealed class Tee(TextWriter console, TextWriter log) : TextWriter
+    {
+        public override System.Text.Encoding Encoding => console.Encoding;
+        public override void Write(char value) { console.Write(value); log.Write(value); }
     }
 
     private static int Fail(string reason)

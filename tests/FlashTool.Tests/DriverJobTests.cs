@@ -192,11 +192,6 @@ public sealed class DriverJobTests : IDisposable
 
     private MainForm Start()
     {
-        // Mono's WindowsFormsSynchronizationContext resumes awaits through one control made on the
-        // first UI thread; tests move threads, so it is made again on this one.
-        var resume = new Control();
-        _ = resume.Handle;
-        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, resume);
         var form = StartMainForm(Manifest);
         Environment.CurrentDirectory = _root;
         Set(form, "_paths", AppPaths.FromRoot(_root));

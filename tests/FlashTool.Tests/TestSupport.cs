@@ -52,6 +52,11 @@ internal static class TestSupport
 
         Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Registry, "cwd-" + Guid.NewGuid().ToString("N"))).FullName;
         DriverDetector.InvalidateCache();
+        // Mono's WinForms context posts every await continuation to the thread of one static
+        // control, the process's first: tests run on several threads, so this one takes it over.
+        var invoker = new Control();
+        _ = invoker.Handle;
+        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, invoker);
         var form = new MainForm();
         form.Show();
         return form;
