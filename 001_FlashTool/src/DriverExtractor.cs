@@ -35,7 +35,7 @@ public sealed class DriverExtractor
     /// </summary>
     public Task<bool> ExtractAsync() => Task.Run(() =>
     {
-        var repository = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "DriverStore", "FileRepository");
+        var repository = DriverMaintenanceService.DriverStoreRepository;
         var packages = DriverMaintenanceService.GetDriverStoreDirectories();
         if (packages.Count == 0)
         {

@@ -238,9 +238,12 @@ public sealed class DriverMaintenanceService
         return matches.OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
+    internal static string DriverStoreRepository =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "DriverStore", "FileRepository");
+
     internal static List<string> GetDriverStoreDirectories()
     {
-        var repository = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "DriverStore", "FileRepository");
+        var repository = DriverStoreRepository;
         if (!Directory.Exists(repository))
             return new List<string>();
 
