@@ -36,12 +36,17 @@ public static class ComPortSource
                 }
             }
 
-            if (ports.Count > 0)
+            // The device tree is walked only until every published port has its name: this runs
+            // twice a second, and Enum holds thousands of keys on a real machine.
+            var unnamed = new HashSet<string>(ports.Keys, StringComparer.OrdinalIgnoreCase);
+            if (unnamed.Count > 0)
             {
                 foreach (var device in EnumerateDevices())
                 {
-                    if (ports.ContainsKey(device.Port) && !string.IsNullOrWhiteSpace(device.FriendlyName))
+                    if (!string.IsNullOrWhiteSpace(device.FriendlyName) && unnamed.Remove(device.Port))
                         ports[device.Port] = device.FriendlyName;
+                    if (unnamed.Count == 0)
+                        break;
                 }
             }
         }
