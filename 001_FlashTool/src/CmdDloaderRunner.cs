@@ -75,8 +75,7 @@ namespace FlashTool
                 {
                     _process = Process.Start(psi) ?? throw new Exception("Failed to start CmdDloader.exe");
 
-                    _ = ReadOutputAsync(_process.StandardOutput);
-                    _ = ReadOutputAsync(_process.StandardError);
+                    var readers = Task.WhenAll(ReadOutputAsync(_process.StandardOutput), ReadOutputAsync(_process.StandardError));
 
                     var exitedTask = Task.Run(() => _process.WaitForExit(timeoutSec * 1000 + 5000), ct);
 
@@ -87,6 +86,8 @@ namespace FlashTool
 
                     if (completed == exitedTask && _process.HasExited)
                     {
+                        // The output is parsed only once both streams have been read to their end.
+                        await readers;
                         var exitCode = _process.ExitCode;
                         ReportOutput($"[EXIT] Code {exitCode}");
 

@@ -66,7 +66,8 @@ public sealed class CmdDloaderRunnerTests : IDisposable
     {
         var lines = new List<string>();
         using var runner = new CmdDloaderRunner();
-        runner.OnOutput += l => { lock (lines) lines.Add(l); };
+        // A slow subscriber holds the reader back, so the engine exits before its last lines are read.
+        runner.OnOutput += l => { lock (lines) lines.Add(l); Thread.Sleep(100); };
         await runner.RunAsync(AppPaths.FromRoot(Path.Combine(Dist, "app")).CmdDloaderExe, pac, "5", timeoutSec, retries);
         return (runner.LastExecution!, lines);
     }
