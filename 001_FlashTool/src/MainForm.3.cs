@@ -734,7 +734,7 @@ namespace FlashTool
                     {
                         // Each log is read in full into memory. Any I/O error stops the whole scan
                         // and leaves lastFlashSucceeded false.
-                        if (File.ReadAllText(run).Contains("[FLASH-RESULT] PASS", StringComparison.OrdinalIgnoreCase))
+                        if (File.ReadAllText(run).Contains("[RESULT] SUCCESS", StringComparison.OrdinalIgnoreCase))
                         {
                             lastFlashSucceeded = true;
                             break;

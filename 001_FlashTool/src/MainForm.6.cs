@@ -188,6 +188,7 @@ namespace FlashTool
                 _phoneDetectedImmediately = true;
                 _wasWaitingForUnplug = true;
 
+                UpdateStatusUI();
                 SetHero("🔄 Reboot USB demandé",
                     "Débranchez maintenant le câble USB du téléphone.\n" +
                     "Retirez la batterie, attendez 5 secondes, remettez-la sans allumer l'appareil.\n" +
@@ -199,7 +200,6 @@ namespace FlashTool
                 lblDownloadProgress.Visible = false;
                 pbDownload.Visible = false;
                 RefreshHeroProgressLayout();
-                UpdateStatusUI();
 
                 // Tick is removed before being added so that repeated reboot requests leave
                 // exactly one handler and a single check every 500 ms.

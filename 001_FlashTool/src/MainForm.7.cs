@@ -100,9 +100,6 @@ public partial class MainForm : Form
                 if (result == DialogResult.Yes)
                 {
                     DoForceReinstallDriversAsync();
-                    // Accepting the driver reinstall leaves here. The retry steps, the error
-                    // banner and the log folder are then not shown for this failure.
-                    return;
                 }
             }
         }

@@ -136,6 +136,7 @@ public sealed class DriverJobTests : IDisposable
 
         Assert.Contains("DIAGNOSTIC: Flash CmdDloader", Log(form));
         Assert.Contains("Cause probable: drivers UNISOC obsolètes", Log(form));
+        Assert.Equal("❌ Échec de la mise à jour", Get<Label>(form, "lblHeroTitle").Text);
         Assert.Equal(DriverUpdateAction.None, DriverVersionChecker.CheckInstalledDriverVersion().Action);
     }
 

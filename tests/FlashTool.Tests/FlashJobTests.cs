@@ -111,7 +111,7 @@ public sealed class FlashJobTests : IDisposable
     }
 
     [Fact]
-    public void BadPac_FailsWithItsDiagnosis_RetryFlashesTheMendedFile_NewFlashGoesBackToModels()
+    public void BadPac_FailsWithItsDiagnosis_RetryFlashesTheMendedFile_NewFlashGoesBackToModels_ALaterStartupFailCountsTheSuccess()
     {
         using var answers = new DialogAnswerer();
         using var form = ReadyToFlash();
@@ -126,6 +126,13 @@ public sealed class FlashJobTests : IDisposable
 
         Get<Button>(form, "btnDone").PerformClick();
         Assert.True(Get<Panel>(form, "panelSelect").Visible);
+
+        // A later "Startup Fail" on this PC counts the successful flash in its diagnosis.
+        PickModel(form, 0, "Mettre à jour");
+        File.AppendAllText(Pac, "STARTUP-FAIL");
+        Get<Button>(form, "btnFlash").PerformClick();
+        PumpUntil(() => Get<Button>(form, "btnDone").Text == "↻ Recommencer le flash", 30000);
+        Assert.Contains("Flash a déjà réussi sur ce PC auparavant", Log(form));
     }
 
     [Fact]
@@ -151,6 +158,7 @@ public sealed class FlashJobTests : IDisposable
         FailWithBadPac(form);
 
         Get<Button>(form, "btnDetectPhone").PerformClick();
+        Assert.Equal("🔄 Reboot USB demandé", Get<Label>(form, "lblHeroTitle").Text);
         Phone("unplug", "COM5");
         PumpUntil(() => Get<Label>(form, "lblHeroTitle").Text == "🔄 Reset en cours");
         Plug();
@@ -331,11 +339,16 @@ public sealed class FlashJobTests : IDisposable
         var form = StartMainForm(Manifest);
         Directory.CreateDirectory("INF");
         File.Copy(Path.Combine(Dist, "app", "INF", "oem3.inf"), "INF/oem3.inf");
+        PickModel(form, index, button);
+        return form;
+    }
+
+    private static void PickModel(MainForm form, int index, string button)
+    {
         var cards = Get<FlowLayoutPanel>(form, "flowModels").Controls.OfType<ModelCard>();
         PumpUntil(() => cards.Count() == 2);
         cards.ElementAt(index).Controls[0].Controls.OfType<Button>().Single().PerformClick();
         PumpUntil(() => Get<Button>(form, "btnFlash").Text == button);
-        return form;
     }
 
     private static MainForm ReadyToFlash()
