@@ -61,12 +61,13 @@ public sealed record AppPaths(
         try
         {
             string normalized = Path.GetFullPath(absolutePath);
-            // Prefix match is case-insensitive and has no separator check, so a sibling folder
-            // whose name extends Root's also gets the %ROOT% form.
+            // Prefix match is case-insensitive; a sibling folder whose name extends Root's climbs
+            // out with "..", and is given back as it was.
             if (normalized.StartsWith(Root, StringComparison.OrdinalIgnoreCase))
             {
                 string relative = Path.GetRelativePath(Root, normalized);
-                return "%ROOT%\\" + relative;
+                if (relative != ".." && !relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                    return "%ROOT%\\" + relative;
             }
         }
         catch

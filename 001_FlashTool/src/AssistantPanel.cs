@@ -110,6 +110,12 @@ namespace FlashTool
             _contentPanel.Controls.Add(NextActionLabel);
 
             this.Controls.Add(_contentPanel);
+
+            // Top-docked controls stack from the last added: reversing that order puts the badges
+            // above the content, and the title above the steps and the next action.
+            _badgesPanel.SendToBack();
+            TitleLabel.SendToBack();
+            NextActionLabel.BringToFront();
         }
 
         /// <summary>

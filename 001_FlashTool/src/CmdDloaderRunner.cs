@@ -22,6 +22,7 @@ namespace FlashTool
         public event Action<bool, string, string?, string?>? OnComplete; // success, summary, IMEI, COM
 
         public ExecutionInfo? LastExecution { get; private set; }
+        public string? LastCommandLine { get; private set; }
 
         public async Task RunAsync(
             string cmdDloaderExe,
@@ -57,6 +58,7 @@ namespace FlashTool
                 args.AddRange(new[] { "-Timeout", timeoutMs.ToString() });
 
                 var displayCmd = cmdDloaderExe + " " + string.Join(" ", args.ConvertAll(QuoteForDisplay));
+                LastCommandLine = displayCmd;
                 ReportOutput($"[CMD] {displayCmd}");
 
                 var psi = new ProcessStartInfo
@@ -159,9 +161,11 @@ namespace FlashTool
                     {
                         try { _process.Kill(true); } catch { }
                         ct.ThrowIfCancellationRequested();
+                        string partialOutput;
+                        lock (_stdout) partialOutput = _stdout.ToString();
                         // int.MinValue stands for "no exit code", because the process was killed
                         // before it exited.
-                        var timeoutInfo = BuildExecutionInfo(false, $"Timeout ({timeoutSec}s)", null, null, true, _stdout.ToString(), int.MinValue);
+                        var timeoutInfo = BuildExecutionInfo(false, $"Timeout ({timeoutSec}s)", null, null, true, partialOutput, int.MinValue);
                         LastExecution = timeoutInfo;
                         OnComplete?.Invoke(false, timeoutInfo.Summary, timeoutInfo.Imei, timeoutInfo.Com);
                         break;
@@ -180,8 +184,8 @@ namespace FlashTool
 
         /// <summary>
         /// Both stdout and stderr are read through this method into _stdout, so all parsers see
-        /// stderr lines as well. OnOutput is raised on thread-pool threads, so UI handlers must
-        /// marshal back themselves.
+        /// stderr lines as well; the two readers append under a lock. OnOutput is raised on
+        /// thread-pool threads, so UI handlers must marshal back themselves.
         /// </summary>
         private async Task ReadOutputAsync(StreamReader reader)
         {
@@ -190,7 +194,7 @@ namespace FlashTool
                 string? line;
                 while ((line = await reader.ReadLineAsync()) != null)
                 {
-                    _stdout.AppendLine(line);
+                    lock (_stdout) _stdout.AppendLine(line);
                     ReportOutput(line);
                 }
             }
@@ -235,14 +239,14 @@ namespace FlashTool
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
             // The fallback captures only the digits, while the first pattern captures "COM15"
-            // whole.
+            // whole, in whatever case the output wrote it.
             if (!pm.Success)
                 pm = System.Text.RegularExpressions.Regex.Match(output,
                     @"\bCOM(\d{1,3})\b",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
             if (pm.Success)
-                com = pm.Groups[1].Value.Contains("COM") ? pm.Groups[1].Value.ToUpper() : "COM" + pm.Groups[1].Value;
+                com = pm.Groups[1].Value.Contains("COM", StringComparison.OrdinalIgnoreCase) ? pm.Groups[1].Value.ToUpper() : "COM" + pm.Groups[1].Value;
 
             return true;
         }

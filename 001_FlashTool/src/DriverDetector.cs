@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace FlashTool;
 
@@ -257,13 +258,15 @@ public static class DriverDetector
     {
         if (string.IsNullOrWhiteSpace(text))
             return false;
-        // ADB is tested first because the broad flash indicators such as "SPRD" would also match
-        // ADB INF text; any text that looks like ADB is never counted as a flash driver.
+        // A flash family INF name is a flash driver, even in a package that also carries ADB.
+        if (FlashFamilyNames.Any(name => text.Contains(name, StringComparison.OrdinalIgnoreCase)))
+            return true;
+        // ADB is tested before the broad flash indicators because those, such as "SPRD", would
+        // also match ADB INF text.
         if (IsAdbMatch(text))
             return false;
 
-        return FlashFamilyNames.Any(name => text.Contains(name, StringComparison.OrdinalIgnoreCase)) ||
-               FlashIndicators.Any(indicator => text.Contains(indicator, StringComparison.OrdinalIgnoreCase));
+        return FlashIndicators.Any(indicator => text.Contains(indicator, StringComparison.OrdinalIgnoreCase));
     }
 
     private static bool IsAdbMatch(string text)
@@ -271,9 +274,9 @@ public static class DriverDetector
         if (string.IsNullOrWhiteSpace(text))
             return false;
 
-        // Matching is a case-insensitive substring test, so the bare "adb" indicator also hits any
-        // word containing those three letters.
+        // Indicators must stand alone, not inside a longer word: the bare "adb" would otherwise
+        // hit any word holding those three letters, such as "broadband".
         return AdbFamilyNames.Any(name => text.Contains(name, StringComparison.OrdinalIgnoreCase)) ||
-               AdbIndicators.Any(indicator => text.Contains(indicator, StringComparison.OrdinalIgnoreCase));
+               AdbIndicators.Any(indicator => Regex.IsMatch(text, $"(?<![a-z]){Regex.Escape(indicator)}(?![a-z])", RegexOptions.IgnoreCase));
     }
 }

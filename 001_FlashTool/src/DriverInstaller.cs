@@ -36,7 +36,7 @@ public sealed class DriverInstaller
         "# Helper : prendre possession TrustedInstaller -> Administrators + droits complets\r\n" +
         "function Grant-FullAccess($path) {\r\n" +
         "    & takeown /f $path /r /d y 2>&1 | Out-Null\r\n" +
-        "    & icacls $path /grant 'Administrators:F' /t 2>&1 | Out-Null\r\n" +
+        "    & icacls $path /grant '*S-1-5-32-544:F' /t 2>&1 | Out-Null\r\n" +
         "}\r\n\r\n" +
         "# Helper : supprimer un dossier FileRepository avec log\r\n" +
         "function Remove-RepoDir($dir, $reason) {\r\n" +

@@ -226,9 +226,8 @@ namespace FlashTool
 
             // Sélection de la version ACTIVE = la plus haute (cf. commentaire méthode).
             var active = driversWithVersion.OrderByDescending(d => d.DriverVersion).First();
-            // This is the lowest version, not the newest; it is only used in the invalid-case
-            // reason text, where it equals or is below the active one.
-            var latestVersion = driversWithVersion.OrderBy(d => d.DriverVersion).First();
+            // The newest version, the active one; it is named in the invalid-case reason text.
+            var latestVersion = driversWithVersion.OrderByDescending(d => d.DriverVersion).First();
 
             bool isValid = active.DriverVersion >= MinimumRequiredVersion;
 

@@ -59,6 +59,7 @@ namespace FlashTool
             // swallowed.
             try { if (Process != null && !Process.HasExited) Process.Kill(true); }
             catch { /* ignore */ }
+            Process?.Dispose();
         }
     }
 }

@@ -56,8 +56,8 @@ public static class FailClassifier
                     // Last ~120 lines, case-insensitive, to decide on "probable cause" message.
                     var tail = File.ReadLines(newest.FullName)
                         .Reverse().Take(120).Reverse();
-                    // Lowercased once here because every needle is lowercase; matching is a plain
-                    // ordinal substring search.
+                    // Lowercased once here because every needle is lowercase; a needle must start
+                    // a word, so "nv" is not found in "environment" nor "format" in "information".
                     var joined = string.Join("\n", tail).ToLowerInvariant();
 
                     // First match wins, so table order decides the message. For example,
@@ -65,7 +65,7 @@ public static class FailClassifier
                     // first.
                     foreach (var (needle, human) in LogPatterns)
                     {
-                        if (joined.Contains(needle))
+                        if (Regex.IsMatch(joined, "(?<![a-z])" + Regex.Escape(needle)))
                             return $"FAIL ({codeLabel}) — {human}";
                     }
                 }

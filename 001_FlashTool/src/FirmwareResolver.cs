@@ -134,9 +134,10 @@ public static class FirmwareResolver
     /// </summary>
     public static LocalFirmwareCandidate? FindNewerAlternativeFirmware(string? firmwarePath)
     {
-        // A null path would make this constructor throw before the empty-list guard inside
-        // GetLocalPacCandidates is reached.
-        var configuredInfo = new FileInfo(firmwarePath!);
+        // A null or blank path would make this constructor throw, so it gives no candidate here.
+        if (string.IsNullOrWhiteSpace(firmwarePath))
+            return null;
+        var configuredInfo = new FileInfo(firmwarePath);
 
         return GetLocalPacCandidates(firmwarePath)
             .Where(candidate => !candidate.IsConfiguredFile)

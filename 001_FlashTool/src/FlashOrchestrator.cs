@@ -117,6 +117,7 @@ public sealed class FlashOrchestrator
         };
 
         watcher.OnProgress += msg => progress.Report(msg);
+        watcher.Start();
 
         // Detect-timeout = device not found *until* the first sign of life in the logs.
         _ = Task.Run(async () =>

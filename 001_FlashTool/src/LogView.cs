@@ -145,12 +145,16 @@ public sealed class LogView : IDisposable
 
         _userScrollTimer?.Stop();
         _userScrollTimer?.Dispose();
+        // The box's scroll handlers stay attached; without a timer they restart nothing.
+        _userScrollTimer = null;
 
         // Eviter que des callbacks d'UI arrivent après Dispose().
         _rtb.MouseDown -= Rtb_MouseDown;
         _rtb.Disposed -= Rtb_Disposed;
 
-        // The fonts are owned by this class, so nothing may use them after this point.
+        // The fonts are owned by this class, so nothing may use them after this point: a box
+        // that lives on goes back to its inherited font, and Render writes nothing more.
+        if (!_rtb.IsDisposed) _rtb.Font = null;
         _regularFont.Dispose();
         _boldFont.Dispose();
     }
@@ -289,7 +293,7 @@ public sealed class LogView : IDisposable
     /// </summary>
     private void Render()
     {
-        if (_rtb.IsDisposed) return;
+        if (_disposed || _rtb.IsDisposed) return;
 
         // Measured before appending, because adding text itself moves the bottom.
         var wasAtBottom = IsAtBottom();
@@ -354,9 +358,10 @@ public sealed class LogView : IDisposable
 
         int first = GetFirstVisibleLine();
         // Estimates visible lines from control height and font height; with a 150 px box and a 15
-        // px font that gives 10.
+        // px font that gives 10. Lines are counted as displayed, wrapped ones included, as the
+        // first visible line is.
         int visibleLines = Math.Max(1, _rtb.Height / _rtb.Font.Height);
-        int totalLines = _rtb.Lines.Length;
+        int totalLines = _rtb.GetLineFromCharIndex(_rtb.TextLength) + 1;
 
         // One line of slack: the last line after a trailing newline is empty.
         return first + visibleLines >= totalLines - 1;
@@ -436,6 +441,8 @@ public sealed class LogView : IDisposable
 
     private void WritePlain(string text)
     {
+        // Formatting applies to the selection, so it is moved to the end of the text first.
+        _rtb.Select(_rtb.TextLength, 0);
         _rtb.SelectionColor = _rtb.ForeColor;
         _rtb.SelectionFont = _regularFont;
         _rtb.AppendText(text);
@@ -443,6 +450,8 @@ public sealed class LogView : IDisposable
 
     private void WriteColored(string text, Color color, bool bold)
     {
+        // Formatting applies to the selection, so it is moved to the end of the text first.
+        _rtb.Select(_rtb.TextLength, 0);
         _rtb.SelectionColor = color;
         _rtb.SelectionFont = bold ? _boldFont : _regularFont;
         _rtb.AppendText(text);

@@ -29,10 +29,12 @@ public sealed class LogWatcher : IDisposable
     {
         _logDayPath = logDayPath;
         _runStartUtc = runStartUtc;
-        // The loop starts in the constructor, so events can fire on a pool thread before handlers
-        // are attached.
-        _ = Task.Run(LoopAsync);
     }
+
+    /// <summary>
+    /// Starts the scan loop; called once the handlers are attached, so no event is raised before.
+    /// </summary>
+    public void Start() => _ = Task.Run(LoopAsync);
 
     public event System.Action<string, string>? OnPass;   // imei, "COMn"
     public event System.Action<string>? OnFail;                 // nom du fichier FAIL
@@ -85,11 +87,12 @@ public sealed class LogWatcher : IDisposable
     {
         try
         {
-            // The newest DLFramework log is picked again only when none is tracked or the tracked
-            // one is gone; reading then restarts at offset zero.
+            // The newest DLFramework log written since the run start is picked again only when
+            // none is tracked or the tracked one is gone; reading then restarts at offset zero.
             if (_dlLogFile is null || !File.Exists(_dlLogFile))
             {
-                var logs = Directory.GetFiles(_logDayPath, "DLFramework_*.log");
+                var logs = Directory.GetFiles(_logDayPath, "DLFramework_*.log")
+                    .Where(f => File.GetLastWriteTimeUtc(f) >= _runStartUtc).ToArray();
                 if (logs.Length == 0) return;
                 _dlLogFile = logs.OrderByDescending(File.GetLastWriteTimeUtc).First();
                 _dlLogPos = 0;
@@ -98,7 +101,7 @@ public sealed class LogWatcher : IDisposable
             // ReadWrite sharing lets the flasher keep writing while the log is read.
             using var fs = new FileStream(_dlLogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             fs.Seek(_dlLogPos, SeekOrigin.Begin);
-            using var reader = new StreamReader(fs, System.Text.Encoding.UTF8, false, -1, leaveOpen: true);
+            using var reader = new StreamReader(fs, System.Text.Encoding.UTF8, false, 1024, leaveOpen: true);
             string? line;
             while ((line = reader.ReadLine()) is not null)
             {

@@ -627,9 +627,9 @@ namespace FlashTool
             // contains a dot is treated as a file, and the result is then relative to its parent.
             var fromUri = new Uri(AppendDirectorySeparatorChar(fromPath));
             var toUri = new Uri(toPath);
-            // Paths with different schemes, such as a local path and a UNC path, cannot be made
-            // relative. The absolute path is returned unchanged.
-            if (fromUri.Scheme != toUri.Scheme) return toPath;
+            // Paths with different schemes or hosts, such as a local path and a UNC path, cannot
+            // be made relative. The absolute path is returned unchanged.
+            if (fromUri.Scheme != toUri.Scheme || fromUri.Host != toUri.Host) return toPath;
 
             // Uri escapes characters such as spaces as %20. Unescaping gives back the real names,
             // but the result uses forward slashes.
@@ -755,7 +755,7 @@ namespace FlashTool
             if (showDialog)
             {
                 // Afficher le rapport de diagnostic
-                var diagnosticForm = new Form
+                using var diagnosticForm = new Form
                 {
                     Text = "Diagnostic: Drivers Obsolètes",
                     Width = 700,
@@ -782,6 +782,7 @@ namespace FlashTool
                 var pnlButtons = new Panel
                 {
                     Dock = DockStyle.Bottom,
+                    Width = diagnosticForm.ClientSize.Width,
                     Height = 50
                 };
 
@@ -792,8 +793,9 @@ namespace FlashTool
                     Height = 35,
                     Anchor = AnchorStyles.Bottom | AnchorStyles.Right,
                 };
-                // The Close button is placed using the form's client width at creation time. Its
-                // right anchor then keeps it in the corner when the form is resized.
+                // The Close button is placed using the form's client width at creation time, which
+                // the panel already has. Its right anchor then keeps it in the corner when the form
+                // is resized.
                 btnFermer.Location = new System.Drawing.Point(
                     diagnosticForm.ClientSize.Width - btnFermer.Width - 20, 7);
                 btnFermer.Click += (_, _) => diagnosticForm.Close();
@@ -824,6 +826,7 @@ namespace FlashTool
                 diagnosticForm.Controls.Add(txtReport);
                 diagnosticForm.Controls.Add(pnlButtons);
                 diagnosticForm.ShowDialog(this);
+                txtReport.Font.Dispose();
             }
             
             return result;

@@ -36,7 +36,7 @@ namespace FlashTool
             }
 
             // Boîte de dialogue pour sauvegarde
-            var backupForm = new Form();
+            using var backupForm = new Form();
             backupForm.Text = "Désinstallation des drivers UNISOC";
             backupForm.Width = 420;
             backupForm.Height = 240;
@@ -81,12 +81,12 @@ namespace FlashTool
             if (!proceed)
                 return; // Annuler cliqué
 
-            // 🔒 Créer un snapshot AVANT désinstallation (traçabilité)
-            await CreateDriverSnapshotAsync("uninstall-before");
-
             btnUninstallDrivers.Enabled = false;
             btnInstallDrivers.Enabled = false;
             btnFlash.Enabled = false;
+
+            // 🔒 Créer un snapshot AVANT désinstallation (traçabilité)
+            await CreateDriverSnapshotAsync("uninstall-before");
 
             try
             {
@@ -442,19 +442,20 @@ namespace FlashTool
                     process.Start();
 
                     AppendLog($"   ⏱️  Attente de pnputil...");
-                    // WaitForExit(10000) does not kill pnputil on timeout; ExitCode is then read
-                    // on a process that may still be running, and reading it before exit throws,
-                    // which the outer catch turns into (false, message).
+                    // Both redirected streams are drained while pnputil runs, so a full pipe
+                    // buffer never blocks it; after 10 seconds it is killed and its exit code
+                    // counts as a failure.
+                    var outputTask = process.StandardOutput.ReadToEndAsync();
+                    var errorTask = process.StandardError.ReadToEndAsync();
                     var exitCode = await Task.Run(() =>
                     {
-                        process.WaitForExit(10000);  // Timeout 10 secondes
+                        if (!process.WaitForExit(10000)) process.Kill();  // Timeout 10 secondes
+                        process.WaitForExit();
                         return process.ExitCode;
                     });
 
-                    // Both redirected streams are drained only after the wait, so if pnputil fills
-                    // a pipe buffer before exiting it blocks until the 10 second wait runs out.
-                    var output = process.StandardOutput.ReadToEnd();
-                    var error = process.StandardError.ReadToEnd();
+                    var output = await outputTask;
+                    var error = await errorTask;
 
                     AppendLog($"   📊 Exit Code: {exitCode}");
                     if (!string.IsNullOrEmpty(output))
@@ -796,8 +797,9 @@ namespace FlashTool
                 }
             }
 
-            // The output stream is still open when the file is hashed here; the hash is read
-            // through a second handle on the same file.
+            // The output stream is closed before the file is hashed: it was opened without
+            // sharing, and its last bytes are only written when it closes.
+            output.Dispose();
             if (!await IsFirmwareValidAsync(filePath, target.Firmware))
             {
                 TryDelete(filePath);

@@ -432,6 +432,8 @@ namespace FlashTool
                 lblStatus.Text = "Erreur: " + ex.Message;
                 lblStatus.ForeColor = Color.DarkRed;
                 AppendLog($"[ERROR] {ex.Message}");
+                _automaticRecoveryInProgress = false;
+                HandleFlashFailureUi(ex.Message);
             }
             finally
             {

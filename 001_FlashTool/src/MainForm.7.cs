@@ -393,8 +393,9 @@ public partial class MainForm : Form
 
     /// <summary>
     /// In the [ReadFlash] section only, each key starting with "flash" keeps everything up to and
-    /// including the last colon of its value. The rest of the value is replaced by the same file
-    /// name placed under readFlashDir. The section name is matched case-insensitively.
+    /// including the last colon of its value that is not a drive letter's. The rest of the value is
+    /// replaced by the same file name placed under readFlashDir. The section name is matched
+    /// case-insensitively.
     /// </summary>
     private static string RewriteReadFlashPaths(string content, string readFlashDir)
     {
@@ -417,6 +418,11 @@ public partial class MainForm : Form
             if (idx < 0) continue;
             var value = lines[i].Substring(idx + 1);
             var colonIdx = value.LastIndexOf(':');
+            // A path written by an earlier rewrite starts with a drive letter ("...:C:\..."),
+            // whose colon belongs to the path.
+            if (colonIdx >= 2 && value[colonIdx - 2] == ':' && char.IsLetter(value[colonIdx - 1])
+                && colonIdx < value.Length - 1 && (value[colonIdx + 1] == '\\' || value[colonIdx + 1] == '/'))
+                colonIdx -= 2;
             // The value is left as is when it has no colon or ends with a colon, because no file
             // name follows it.
             if (colonIdx < 0 || colonIdx >= value.Length - 1) continue;

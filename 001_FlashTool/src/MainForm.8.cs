@@ -557,7 +557,7 @@ btnExportDiagnostic.Click += async (_, _) => await DoExportDiagnosticAsync();
             return lower.Contains("android composite") ||
                    lower.Contains("android phone") ||
                    lower.Contains("adb interface") ||
-                   (lower.Contains("adb") && !lower.Contains("diag")) ||
+                   (System.Text.RegularExpressions.Regex.IsMatch(lower, "(?<![a-z])adb(?![a-z])") && !lower.Contains("diag")) ||
                    lower.Contains("mtp usb") ||
                    lower.Contains("mtp device") ||
                    lower.Contains("google nexus") ||

@@ -40,7 +40,8 @@ namespace FlashTool
 
             BackColor = Color.White;
             BorderStyle = BorderStyle.None;
-            Padding = new Padding(0);
+            // One pixel all round stays clear of the layout, for the border painted in OnPaint.
+            Padding = new Padding(1);
             Margin = new Padding(10);
 
             TabStop = true;
@@ -57,8 +58,8 @@ namespace FlashTool
 
             _layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             // Rows are image 150, title 26, subtitle 22, firmware 22, and the rest for the button.
-            // With padding 10 the content area is 220x260, so the last row gets 260-220 = 40
-            // pixels, enough for the 36-pixel button.
+            // Inside the card's 1-pixel border and with padding 10 the content area is 218x258, so
+            // the last row gets 258-220 = 38 pixels, enough for the 36-pixel button.
             _layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 150));
             _layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 26));
             _layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 22));
@@ -107,7 +108,7 @@ namespace FlashTool
             };
 
             // Docked to the bottom with a fixed height, so the button keeps 36 pixels inside the
-            // 40-pixel remaining row.
+            // 38-pixel remaining row.
             _btnSelect = new Button
             {
                 Text = "Sélectionner",
@@ -129,6 +130,7 @@ namespace FlashTool
                 ReshowDelay = 200,
                 ShowAlways = true
             };
+            Disposed += (_, _) => tip.Dispose();
             // The tooltip is attached only when the text measures wider than the label. Once
             // attached it stays, even if the text later fits.
             _lblTitle.MouseHover += (_, _) => { if (IsEllipsized(_lblTitle)) tip.SetToolTip(_lblTitle, _lblTitle.Text); };
@@ -192,10 +194,10 @@ namespace FlashTool
             if (c is null) return;
 
             // Moving from the card onto a child fires a leave on one control and an enter on the
-            // other. Both write the same flag, so the final look follows whichever event comes
-            // last.
+            // other, in either order, so a leave only clears the highlight once the pointer is
+            // off the card.
             c.MouseEnter += (_, _) => SetHover(true);
-            c.MouseLeave += (_, _) => SetHover(false);
+            c.MouseLeave += (_, _) => SetHover(ClientRectangle.Contains(PointToClient(Cursor.Position)));
 
             foreach (Control child in c.Controls)
                 HookHoverRecursive(child);

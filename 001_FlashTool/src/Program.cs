@@ -212,7 +212,7 @@ public sealed class DebugForm : System.Windows.Forms.Form
             try
             {
                 var exporter = new DiagnosticsExporter(AppPaths.FromRoot(AppContext.BaseDirectory));
-                var diagPath = await exporter.ExportAsync(_txt.Text, ctx.FirmwarePath, ctx.FirmwarePath);
+                var diagPath = await exporter.ExportAsync(_txt.Text, _runner.LastCommandLine ?? ctx.CmdDloaderExe, ctx.FirmwarePath);
                 Append($"[✓] Diagnostic ZIP: {diagPath}");
             }
             catch (Exception ex)
@@ -224,6 +224,7 @@ public sealed class DebugForm : System.Windows.Forms.Form
         {
             Append($"[ERROR] {ex.Message}");
             Append($"[ERROR] {ex.StackTrace}");
+            SetResultBanner("ECHEC", System.Drawing.Color.DarkRed);
         }
         finally
         {

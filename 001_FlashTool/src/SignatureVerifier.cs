@@ -132,8 +132,9 @@ KJXKKJXKKJXKKJXKKJXCKQ==";
                             if (prop.Name != "signature")
                             {
                                 // If a name appears twice, the later value overwrites the earlier
-                                // one.
-                                manifest[prop.Name] = prop.Value.GetRawText();
+                                // one. The value is kept as JSON, so it is written back as it was
+                                // and not as a quoted string.
+                                manifest[prop.Name] = prop.Value;
                             }
                         }
                         

@@ -291,6 +291,14 @@ namespace FlashTool
         /// </summary>
         public void UpdateProgress(int percent, string message)
         {
+            // Progress events may arrive from worker threads. The whole update runs on the UI
+            // thread, since a WinForms timer started elsewhere never ticks.
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(() => UpdateProgress(percent, message)));
+                return;
+            }
+
             // Ne pas reculer
             if (percent < _lastPercent)
                 return;
@@ -305,8 +313,7 @@ namespace FlashTool
                 _timeoutTimer.Start();
             }
 
-            // Progress events may arrive from worker threads; UI work is marshalled to the UI
-            // thread with BeginInvoke.
+            // Already on the UI thread here, see above.
             if (InvokeRequired)
             {
                 BeginInvoke(new Action(() => UpdateProgressUI(percent, message)));

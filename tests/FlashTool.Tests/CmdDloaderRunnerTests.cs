@@ -62,6 +62,22 @@ public sealed class CmdDloaderRunnerTests : IDisposable
         Assert.Equal(int.MinValue, result.ExitCode);
     }
 
+    [Fact]
+    public async Task OutputOnBothStreamsAtOnce_IsKeptWhole()
+    {
+        var engine = Path.Combine(_dir, "engine.exe");
+        File.WriteAllText(engine, "#!/bin/sh\n(i=0; while [ $i -lt 20000 ]; do echo out $i; i=$((i+1)); done) &\n"
+            + "i=0; while [ $i -lt 20000 ]; do echo err $i >&2; i=$((i+1)); done\nwait\necho 'Download Result = Passed'\n");
+        Run("chmod", "+x", engine);
+        using var runner = new CmdDloaderRunner();
+
+        await runner.RunAsync(engine, Pac(16), "5", 60, 0);
+
+        var lines = runner.LastExecution!.RawOutput.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        Assert.Equal((20000, 20000), (lines.Count(l => l.StartsWith("out ")), lines.Count(l => l.StartsWith("err "))));
+        Assert.True(runner.LastExecution.Success);
+    }
+
     private async Task<(CmdDloaderRunner.ExecutionInfo Result, List<string> Lines)> FlashAsync(string pac, int timeoutSec, int retries)
     {
         var lines = new List<string>();

@@ -45,6 +45,14 @@ public class DriverTests
             var inventory = DriverDetector.CheckInventoryFresh();
             Assert.Equal("Driver flash trouvé (INF oem3.inf)", inventory.FlashDrivers.Reason);
             Assert.Equal("Driver adb trouvé (INF oem5.inf)", inventory.AdbDrivers.Reason);
+
+            // "adb" inside a word is no ADB driver, and a flash INF that also carries ADB stays flash.
+            File.Delete("INF/oem5.inf");
+            File.WriteAllText("INF/oem3.inf", Inf("Spreadtrum broadband modem", "4.21.39.134"));
+            inventory = DriverDetector.CheckInventoryFresh();
+            Assert.Equal((true, false), (inventory.FlashDriversPresent, inventory.AdbDriversPresent));
+            File.WriteAllText("INF/oem3.inf", Inf("UNISOC", "4.21.39.134") + "[Strings]\r\nsprdvcom=\"SPRD VCOM\"\r\nsprdadb=\"SPRD ADB Interface\"\r\n");
+            Assert.Equal("Driver flash trouvé (INF oem3.inf)", DriverDetector.CheckInventoryFresh().FlashDrivers.Reason);
         }
         finally
         {

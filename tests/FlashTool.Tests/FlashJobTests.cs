@@ -332,6 +332,12 @@ public sealed class FlashJobTests : IDisposable
         var nl = Environment.NewLine;
         Assert.Equal($"[Download_Packet]{nl}packet={Pac}{nl}[ReadFlash]{nl}flashCount=1{nl}flash0=0x0:0x10:{Path.Combine(EngineBin, "ReadFlash", "nv.bin")}{nl}[Other]{nl}Port=9{nl}[Serial port]{nl}Port=7{nl}",
             File.ReadAllText(ini));
+
+        // A second rewrite, on Windows where the ReadFlash folder starts with a drive letter, keeps the value.
+        string Rewrite(string content) => (string)typeof(MainForm).GetMethod("RewriteReadFlashPaths", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { content, @"C:\Zalvevex\Bin\ReadFlash" })!;
+        var once = Rewrite("[ReadFlash]\nflash0=0x0:0x10:nv.bin");
+        Assert.Equal(once, Rewrite(once));
     }
 
     private static MainForm OpenModel(int index, string button)

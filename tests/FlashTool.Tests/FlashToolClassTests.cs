@@ -1,3 +1,4 @@
+using FlashTool.Services;
 using Microsoft.Win32;
 
 namespace FlashTool.Tests;
@@ -26,6 +27,8 @@ public class FlashToolClassTests
         Assert.Contains("invalide", Load("{" + targets + ",\"signature\":\"AAAA\"}", out var forged));
         Assert.Single(forged.Manifest.Targets);
         Assert.False(forged.IsVerified);
+        // What is verified is the manifest as written, less its signature.
+        Assert.Equal("{" + targets + "}", SignatureVerifier.ExtractManifestForVerification("{" + targets + ",\"signature\":\"AAAA\"}"));
 
         Assert.Contains("invalide", Load("{\"targets\": [", out var malformed));
         Assert.Empty(malformed.Manifest.Targets);
@@ -116,5 +119,112 @@ public class FlashToolClassTests
         Assert.Equal(AppTheme.Light, Theme.Current);
         Assert.Equal(Color.White, log.BackColor);
         Assert.True(log.ForeColor.GetBrightness() < 0.5f);
+    }
+
+    [Fact]
+    public void FailClassifier_TakesANeedleOnlyWhereAWordStarts()
+    {
+        var dir = TempDir();
+        var log = Path.Combine(dir, "DLFramework_1.log");
+        foreach (var word in new[] { "environment", "information", "adapter" })
+        {
+            File.WriteAllText(log, $"Reading {word}\nFinish Failed\n");
+            Assert.Equal("FAIL (code 262) — Flash échoué (Finish Failed).", FailClassifier.HumanizeFail("FAIL(262)_x.zip", dir, DateTime.UtcNow.AddMinutes(-1)));
+        }
+    }
+
+    [Fact]
+    public void LogWatcher_ReadsOnlyTheEngineLogOfItsOwnRun()
+    {
+        var dir = TempDir();
+        var earlier = Path.Combine(dir, "DLFramework_1.log");
+        File.WriteAllText(earlier, "Download finish\n");
+        File.SetLastWriteTimeUtc(earlier, DateTime.UtcNow.AddMinutes(-10));
+        var messages = new List<string>();
+        using var watcher = new LogWatcher(dir, DateTime.UtcNow.AddSeconds(-1));
+        watcher.OnProgress += m => { lock (messages) messages.Add(m); };
+        watcher.Start();
+        Thread.Sleep(1000);
+        File.WriteAllText(Path.Combine(dir, "DLFramework_2.log"), "Start download\n");
+        for (var i = 0; i < 50 && messages.Count == 0; i++) Thread.Sleep(100);
+        lock (messages) Assert.Equal(new[] { "Démarrage du flash..." }, messages);
+    }
+
+    [Fact]
+    public void AssistantPanel_StacksBadgesThenTitleStepsAndNextAction()
+    {
+        using var form = new Form { Width = 800, Height = 600 };
+        var panel = new AssistantPanel();
+        form.Controls.Add(panel);
+        form.Show();
+        Application.DoEvents();
+
+        Assert.True(panel.BadgePhone.Parent!.Bottom <= panel.TitleLabel.Parent!.Top);
+        Assert.True(panel.TitleLabel.Bottom <= panel.StepsTextBox.Top);
+        Assert.True(panel.StepsTextBox.Bottom <= panel.NextActionLabel.Top);
+    }
+
+    [Fact]
+    public void LogView_LongWrappedMessagesSeenFromTheTop_AreNotAtTheBottom()
+    {
+        using var form = new Form { Width = 400, Height = 300 };
+        var box = new RichTextBox { Dock = DockStyle.Fill };
+        form.Controls.Add(box);
+        form.Show();
+        using var view = new LogView(box);
+        for (var i = 0; i < 4; i++) view.Info(string.Join(" ", Enumerable.Repeat("message", 150)));
+        TestSupport.PumpUntil(() => box.TextLength > 4000);
+        view.ScrollToTop();
+
+        Assert.False((bool)TestSupport.Call(view, "IsAtBottom")!);
+    }
+
+    [Fact]
+    public void Splash_ProgressFromAWorkerThread_StillStartsItsTimeout()
+    {
+        using var splash = new SplashScreen();
+        splash.Show();
+        TestSupport.Set(splash, "_lastPercent", 0);
+        TestSupport.Get<System.Windows.Forms.Timer>(splash, "_timeoutTimer").Interval = 100;
+
+        Task.Run(() => splash.UpdateProgress(20, "Chargement")).Wait();
+
+        TestSupport.PumpUntil(() => TestSupport.Get<Button>(splash, "btnShowDetails").Visible, 3000);
+        splash.Close();
+    }
+
+    [Fact]
+    public void PhoneDetection_RunsOneTickAtATime()
+    {
+        using var service = new PhoneDetectionService { PollingIntervalMs = 20, StableThreshold = 0 };
+        int inside = 0, most = 0, events = 0;
+        service.StateChanged += (_, _) =>
+        {
+            most = Math.Max(most, Interlocked.Increment(ref inside));
+            events++;
+            Thread.Sleep(60);
+            Interlocked.Decrement(ref inside);
+        };
+        using var serial = Registry.LocalMachine.CreateSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM");
+        service.Start();
+        try
+        {
+            for (var i = 0; i < 15; i++)
+            {
+                serial.SetValue(@"\Device\Test9", "COM9");
+                Thread.Sleep(30);
+                serial.DeleteValue(@"\Device\Test9");
+                Thread.Sleep(30);
+            }
+        }
+        finally
+        {
+            service.Stop();
+            Thread.Sleep(200);
+            Registry.LocalMachine.DeleteSubKeyTree(@"HARDWARE\DEVICEMAP\SERIALCOMM", false);
+        }
+
+        Assert.True(events > 2);
+        Assert.Equal(1, most);
     }
 }

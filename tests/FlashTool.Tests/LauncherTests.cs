@@ -96,6 +96,18 @@ public sealed class LauncherTests : IDisposable
         Assert.True(Shows("Installation impossible", step));
     }
 
+    [Fact]
+    public void BundledInstallerForThisArchitecture_WinsOverANewerOne()
+    {
+        var x64 = Put("tools/windowsdesktop-runtime-8.0.1-win-x64.exe");
+        File.SetLastWriteTimeUtc(x64, DateTime.UtcNow.AddDays(-1));
+        Put("tools/windowsdesktop-runtime-8.0.2-win-x86.exe");
+        var find = typeof(NorveRex.LauncherSplash).Assembly.GetType("NorveRex.Program")!
+            .GetMethod("FindBundledWindowsDesktopInstaller", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+
+        Assert.Equal(x64, find.Invoke(null, new object[] { _dir }));
+    }
+
     public void Dispose()
     {
         try { _launcher?.Kill(); _launcher?.WaitForExit(); } catch (InvalidOperationException) { }

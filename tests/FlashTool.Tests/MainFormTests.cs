@@ -33,6 +33,10 @@ public class MainFormTests
         Assert.Contains("non signé", Get<Label>(form, "lblWebView2WarningText").Text);
         Assert.Equal(new[] { "A1", "B2" }, Cards(form).Select(c => c.ModelId));
         PumpUntil(() => !Get<System.Windows.Forms.Timer>(form, "_targetsRenderTimer").Enabled);
+        Assert.True(Get<Panel>(form, "panelSelectHeader").Bottom <= Get<Panel>(form, "panelSelectContent").Top);
+        // The card's layout leaves its painted border visible.
+        var card = Cards(form)[0];
+        Assert.Equal(new Rectangle(1, 1, card.Width - 2, card.Height - 2), card.Controls[0].Bounds);
     }
 
     [Fact]
@@ -54,6 +58,7 @@ public class MainFormTests
         PickFirstModel(form);
 
         Assert.Contains("Alpha", Get<Label>(form, "lblSelectedModel").Text);
+        Assert.True(Get<Control>(form, "panelFlashHeaderLayout").Bottom <= Get<Control>(form, "panelStepper").Top);
         Assert.Equal("Drivers requis", Get<Label>(form, "lblHeroTitle").Text);
         Assert.Contains("Introuvable", Get<Label>(form, "lblBadgeFirmware").Text);
 
@@ -130,5 +135,54 @@ public class MainFormTests
         Assert.Equal(button, Get<Button>(form, "btnFlash").Text);
         Assert.Equal(hero, Get<Label>(form, "lblHeroTitle").Text);
         Assert.Equal(Color.FromArgb(0, 64, 128), Get<Label>(form, "lblStep" + step).ForeColor);
+    }
+
+    [Fact]
+    public void DriverDiagnosticDialog_KeepsItsCloseButtonInsideTheWindow()
+    {
+        using var form = StartMainForm(Manifest);
+        var inside = false;
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+            {
+                var close = dialog.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == "Fermer");
+                inside = close.Parent!.ClientRectangle.Contains(close.Bounds);
+                close.PerformClick();
+            }
+        };
+        timer.Start();
+
+        Call(form, "AnalyzeDriverProblem", null, true);
+
+        Assert.True(inside);
+    }
+
+    [Fact]
+    public void FirmwareDownload_WithASha256_IsCheckedOnceWritten()
+    {
+        var firmware = System.Text.Encoding.UTF8.GetBytes("firmware " + Guid.NewGuid());
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
+        port.Stop();
+        using var server = new System.Net.HttpListener { Prefixes = { url } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await server.GetContextAsync();
+            await context.Response.OutputStream.WriteAsync(firmware, 0, firmware.Length);
+            context.Response.Close();
+        });
+        using var sha = System.Security.Cryptography.SHA256.Create();
+        var target = new TargetInfo { Id = "DL" + Guid.NewGuid().ToString("N"), Firmware = { Version = "1", Url = url + "f.pac", Sha256 = Convert.ToHexString(sha.ComputeHash(firmware)) } };
+        using var answers = new DialogAnswerer();
+        using var form = StartMainForm(Manifest);
+
+        var download = (Task<string?>)Call(form, "DownloadFirmwareAsync", target, new Progress<int>())!;
+        PumpUntil(() => download.IsCompleted);
+
+        Assert.Equal(firmware, File.ReadAllBytes(download.Result!));
     }
 }

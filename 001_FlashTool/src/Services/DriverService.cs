@@ -449,7 +449,7 @@ namespace FlashTool.Services
         /// 5. ADMIN CHECK: If the app lacks elevation, returns false
         ///    without starting pnputil. Prevents indefinite semaphore hold.
         /// 
-        /// 6. SUCCESS: Exit code 0, or 259 (success with reboot).
+        /// 6. SUCCESS: Exit code 0, 259 (no more items), or 3010 (success with reboot).
         /// </summary>
         private static async Task<bool> InstallInfAsync(string infPath, CancellationToken ct)
         {
@@ -528,8 +528,8 @@ namespace FlashTool.Services
                 var stdout = await stdoutTask;
                 var stderr = await stderrTask;
 
-                // ✅ DETECT: Exit code 0 (success) or 259 (success requiring reboot)
-                bool success = (proc.ExitCode == 0 || proc.ExitCode == 259);
+                // ✅ DETECT: Exit code 0 (success), 259 (no more items) or 3010 (success requiring reboot)
+                bool success = (proc.ExitCode == 0 || proc.ExitCode == 259 || proc.ExitCode == 3010);
 
                 // ✅ TELEMETRY: If failed, pass pnputil output + exit code to the telemetry hook
                 if (!success)

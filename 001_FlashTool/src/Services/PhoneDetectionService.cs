@@ -14,6 +14,7 @@ namespace FlashTool.Services
     public sealed partial class PhoneDetectionService : IPhoneDetectionService
     {
         private System.Threading.Timer? _pollingTimer;
+        private readonly object _tickLock = new();
         private bool _isRunning;
         private int _stableCount;
         /// <summary>
@@ -89,6 +90,8 @@ namespace FlashTool.Services
             // The first tick runs synchronously on the caller's thread before the timer starts.
             OnTick();
 
+            // A timer left by an earlier Start is released before its replacement.
+            _pollingTimer?.Dispose();
             _pollingTimer = new System.Threading.Timer(_ =>
             {
                 OnTick();
@@ -119,8 +122,9 @@ namespace FlashTool.Services
 
         private void OnTick()
         {
-
-
+            // Ticks run one at a time: a slow port enumeration must not overlap the next tick's
+            // updates of the stable count, the last reading and the published state.
+            lock (_tickLock)
             try
             {
                 var seen = DetectOnce();

@@ -249,8 +249,9 @@ public sealed class LauncherSplash : Form
             foreach (var path in candidates)
             {
                 if (path is null || !File.Exists(path)) continue;
-                // Bitmap keeps the file open while the image lives.
+                // Bitmap keeps the file open while the image lives, so it goes with the picture.
                 pic.Image = new Bitmap(path);
+                pic.Disposed += (_, _) => pic.Image?.Dispose();
                 return;
             }
         }

@@ -267,17 +267,20 @@ internal static class Program
         }
 
         var arch = Environment.Is64BitOperatingSystem ? "x64" : "x86";
-        // The architecture-specific pattern comes first, but the newest-file sort below overrides
-        // that order.
+        // The architecture-specific pattern comes first, and the sort below keeps those files
+        // ahead of the others.
         var archPattern = $"windowsdesktop-runtime-8.*-win-{arch}*.exe";
         var genericPattern = "windowsdesktop-runtime-8.*-win-*.exe";
 
-        // The generic pattern also matches the arch files, hence Distinct. The newest file by
-        // write time wins; with no match the result is null.
-        return Directory.GetFiles(toolsDir, archPattern, SearchOption.TopDirectoryOnly)
+        // The generic pattern also matches the arch files, hence Distinct. An installer for this
+        // system's architecture wins over any other, then the newest file by write time; with no
+        // match the result is null.
+        var archFiles = Directory.GetFiles(toolsDir, archPattern, SearchOption.TopDirectoryOnly);
+        return archFiles
             .Concat(Directory.GetFiles(toolsDir, genericPattern, SearchOption.TopDirectoryOnly))
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .OrderByDescending(path => File.GetLastWriteTimeUtc(path))
+            .OrderByDescending(path => archFiles.Contains(path, StringComparer.OrdinalIgnoreCase))
+            .ThenByDescending(path => File.GetLastWriteTimeUtc(path))
             .FirstOrDefault();
     }
 }
