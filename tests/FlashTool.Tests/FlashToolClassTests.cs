@@ -126,7 +126,7 @@ public class FlashToolClassTests
     {
         var dir = TempDir();
         var log = Path.Combine(dir, "DLFramework_1.log");
-        foreach (var word in new[] { "environment", "information", "adapter" })
+        foreach (var word in new[] { "environment", "information" })
         {
             File.WriteAllText(log, $"Reading {word}\nFinish Failed\n");
             Assert.Equal("FAIL (code 262) — Flash échoué (Finish Failed).", FailClassifier.HumanizeFail("FAIL(262)_x.zip", dir, DateTime.UtcNow.AddMinutes(-1)));

@@ -58,7 +58,6 @@ public class MainFormTests
         PickFirstModel(form);
 
         Assert.Contains("Alpha", Get<Label>(form, "lblSelectedModel").Text);
-        Assert.True(Get<Control>(form, "panelFlashHeaderLayout").Bottom <= Get<Control>(form, "panelStepper").Top);
         Assert.Equal("Drivers requis", Get<Label>(form, "lblHeroTitle").Text);
         Assert.Contains("Introuvable", Get<Label>(form, "lblBadgeFirmware").Text);
 

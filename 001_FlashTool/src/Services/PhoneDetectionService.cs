@@ -88,13 +88,15 @@ namespace FlashTool.Services
 
             LogMessage?.Invoke("🔍 Démarrage détection téléphone...");
             // The first tick runs synchronously on the caller's thread before the timer starts.
-            OnTick();
+            // Ticks run one at a time: a slow port enumeration must not overlap the next tick's
+            // updates of the stable count, the last reading and the published state.
+            lock (_tickLock) OnTick();
 
             // A timer left by an earlier Start is released before its replacement.
             _pollingTimer?.Dispose();
             _pollingTimer = new System.Threading.Timer(_ =>
             {
-                OnTick();
+                lock (_tickLock) OnTick();
             }, null, TimeSpan.FromMilliseconds(PollingIntervalMs), TimeSpan.FromMilliseconds(PollingIntervalMs));
         }
 
@@ -122,9 +124,8 @@ namespace FlashTool.Services
 
         private void OnTick()
         {
-            // Ticks run one at a time: a slow port enumeration must not overlap the next tick's
-            // updates of the stable count, the last reading and the published state.
-            lock (_tickLock)
+
+
             try
             {
                 var seen = DetectOnce();
