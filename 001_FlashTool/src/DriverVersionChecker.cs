@@ -226,8 +226,6 @@ namespace FlashTool
 
             // Sélection de la version ACTIVE = la plus haute (cf. commentaire méthode).
             var active = driversWithVersion.OrderByDescending(d => d.DriverVersion).First();
-            // The newest version, the active one; it is named in the invalid-case reason text.
-            var latestVersion = driversWithVersion.OrderByDescending(d => d.DriverVersion).First();
 
             bool isValid = active.DriverVersion >= MinimumRequiredVersion;
 
@@ -261,7 +259,7 @@ namespace FlashTool
                 ObsoletePackages = stalePackages,
                 Reason = isValid
                     ? $"Version active {active.VersionLabel} OK (>= {MinimumRequiredVersion}){staleSuffix}{multiSuffix}"
-                    : $"Version active {latestVersion.VersionLabel} obsolète (requis: >= {MinimumRequiredVersion}){multiSuffix}"
+                    : $"Version active {active.VersionLabel} obsolète (requis: >= {MinimumRequiredVersion}){multiSuffix}"
             };
         }
 

@@ -441,8 +441,6 @@ public sealed class LogView : IDisposable
 
     private void WritePlain(string text)
     {
-        // Formatting applies to the selection, so it is moved to the end of the text first.
-        _rtb.Select(_rtb.TextLength, 0);
         _rtb.SelectionColor = _rtb.ForeColor;
         _rtb.SelectionFont = _regularFont;
         _rtb.AppendText(text);

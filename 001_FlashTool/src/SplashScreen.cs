@@ -313,15 +313,7 @@ namespace FlashTool
                 _timeoutTimer.Start();
             }
 
-            // Already on the UI thread here, see above.
-            if (InvokeRequired)
-            {
-                BeginInvoke(new Action(() => UpdateProgressUI(percent, message)));
-            }
-            else
-            {
-                UpdateProgressUI(percent, message);
-            }
+            UpdateProgressUI(percent, message);
 
             // Si 100%, stopper le timeout
             if (percent >= 100)
