@@ -79,7 +79,7 @@ namespace FlashTool
 
                     var readers = Task.WhenAll(ReadOutputAsync(_process.StandardOutput), ReadOutputAsync(_process.StandardError));
 
-                    var exitedTask = Task.Run(() => _process.WaitForExit(timeoutSec * 1000 + 5000), ct);
+                    var exitedTask = Task.Run(() => _process.WaitForExit(timeoutMs + 5000), ct);
 
                     // The delay task never finishes unless ct is cancelled. So cancellation also
                     // lands in the else branch below, which kills the process and then throws

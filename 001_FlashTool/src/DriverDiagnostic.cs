@@ -216,12 +216,11 @@ public static class DriverDiagnostic
 
     private static bool IsObsoleteDriverVersion(string version)
     {
-        const string currentVersion = "4.21.39.134";
         try
         {
             // Exemple obsolète: 4.20.42.134
             // Exemple correct: 4.21.39.134
-            return new Version(version) < new Version(currentVersion);
+            return new Version(version) < DriverVersionChecker.MinimumRequiredVersion;
         }
         catch
         {

@@ -168,7 +168,7 @@ namespace FlashTool
 
             // Footer discret (PAS de logo ICI - logos UNIQUEMENT dans header)
             this.panelSelectFooter.Dock = DockStyle.Bottom;
-            this.panelSelectFooter.Height = MinFlashPortScore;
+            this.panelSelectFooter.Height = 40;
             this.panelSelectFooter.Name = "panelSelectFooter";
             this.panelSelect.Controls.Add(this.panelSelectFooter);
 
@@ -188,7 +188,7 @@ namespace FlashTool
             this.picLogoZalvevexSelect.Dock = DockStyle.None;
             this.picLogoZalvevexSelect.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
             this.picLogoZalvevexSelect.MinimumSize = new Size(90, 28);
-            this.picLogoZalvevexSelect.MaximumSize = new Size(140, MinFlashPortScore);
+            this.picLogoZalvevexSelect.MaximumSize = new Size(140, 40);
             this.picLogoZalvevexSelect.Margin = new Padding(0, 0, 12, 0); // Espacement droite
             this.picLogoZalvevexSelect.SizeMode = PictureBoxSizeMode.Zoom;
             this.picLogoZalvevexSelect.Name = "picLogoZalvevexSelect";
@@ -292,7 +292,7 @@ namespace FlashTool
             // Label modèle sélectionné (colonne 1)
             this.lblSelectedModel.Dock = DockStyle.Fill;
             this.lblSelectedModel.Font = new Font("Segoe UI", 12, FontStyle.Bold);
-            this.lblSelectedModel.Margin = new Padding(0, 0, MinCardW, 0);
+            this.lblSelectedModel.Margin = new Padding(0, 0, 200, 0);
             this.lblSelectedModel.AutoEllipsis = true;
             this.lblSelectedModel.TextAlign = ContentAlignment.MiddleLeft;
             this.lblSelectedModel.Text = "Modèle sélectionné";
@@ -528,7 +528,7 @@ namespace FlashTool
             this.lblHeroStatusText.AutoSize = false;
             this.lblHeroStatusText.Height = 32;
             this.lblHeroStatusText.Font = new Font("Segoe UI", 12, FontStyle.Bold);
-            this.lblHeroStatusText.ForeColor = Color.FromArgb(MinFlashPortScore, MinFlashPortScore, MinFlashPortScore);
+            this.lblHeroStatusText.ForeColor = Color.FromArgb(40, 40, 40);
             this.lblHeroStatusText.TextAlign = ContentAlignment.MiddleCenter;
             this.lblHeroStatusText.Text = "";
             this.lblHeroStatusText.Visible = false;
@@ -613,8 +613,8 @@ namespace FlashTool
             this.btnForceReinstallDrivers.Font = new Font("Segoe UI", 9f);
             this.btnForceReinstallDrivers.FlatStyle = FlatStyle.Flat;
             this.btnForceReinstallDrivers.FlatAppearance.BorderSize = 1;
-            this.btnForceReinstallDrivers.FlatAppearance.BorderColor = Color.FromArgb(MinCardW, 100, 0);
-            this.btnForceReinstallDrivers.Margin = new Padding(0, 0, AutomaticRecoveryReconnectTimeoutSeconds, 0);
+            this.btnForceReinstallDrivers.FlatAppearance.BorderColor = Color.FromArgb(200, 100, 0);
+            this.btnForceReinstallDrivers.Margin = new Padding(0, 0, 20, 0);
             this.btnForceReinstallDrivers.Height = 42;
             this.btnForceReinstallDrivers.Width = 100;
             this.btnForceReinstallDrivers.TextAlign = ContentAlignment.MiddleCenter;
@@ -627,8 +627,8 @@ namespace FlashTool
             this.btnExtractDrivers.Font = new Font("Segoe UI", 9f);
             this.btnExtractDrivers.FlatStyle = FlatStyle.Flat;
             this.btnExtractDrivers.FlatAppearance.BorderSize = 1;
-            this.btnExtractDrivers.FlatAppearance.BorderColor = Color.FromArgb(0, 100, MinCardW);
-            this.btnExtractDrivers.Margin = new Padding(0, 0, AutomaticRecoveryReconnectTimeoutSeconds, 0);
+            this.btnExtractDrivers.FlatAppearance.BorderColor = Color.FromArgb(0, 100, 200);
+            this.btnExtractDrivers.Margin = new Padding(0, 0, 20, 0);
             this.btnExtractDrivers.Height = 42;
             this.btnExtractDrivers.Width = 150;
             this.btnExtractDrivers.TextAlign = ContentAlignment.MiddleCenter;
@@ -641,10 +641,10 @@ namespace FlashTool
             this.btnUninstallDrivers.Font = new Font("Segoe UI", 9f);
             this.btnUninstallDrivers.FlatStyle = FlatStyle.Flat;
             this.btnUninstallDrivers.FlatAppearance.BorderSize = 1;
-            this.btnUninstallDrivers.FlatAppearance.BorderColor = Color.FromArgb(MinCardW, 50, 0);
-            this.btnUninstallDrivers.BackColor = Color.FromArgb(255, MinCardW, MinCardW);
+            this.btnUninstallDrivers.FlatAppearance.BorderColor = Color.FromArgb(200, 50, 0);
+            this.btnUninstallDrivers.BackColor = Color.FromArgb(255, 200, 200);
             this.btnUninstallDrivers.ForeColor = Color.DarkRed;
-            this.btnUninstallDrivers.Margin = new Padding(0, 0, AutomaticRecoveryReconnectTimeoutSeconds, 0);
+            this.btnUninstallDrivers.Margin = new Padding(0, 0, 20, 0);
             this.btnUninstallDrivers.Height = 42;
             this.btnUninstallDrivers.Width = 180;
             this.btnUninstallDrivers.TextAlign = ContentAlignment.MiddleCenter;
@@ -670,10 +670,10 @@ namespace FlashTool
             this.btnExit.Text = "✕ Quitter";
             this.btnExit.Font = new Font("Segoe UI", 10);
             this.btnExit.ForeColor = Color.FromArgb(70, 70, 70);
-            this.btnExit.BackColor = Color.FromArgb(MinCardH, MinCardH, MinCardH);
+            this.btnExit.BackColor = Color.FromArgb(240, 240, 240);
             this.btnExit.FlatStyle = FlatStyle.Flat;
             this.btnExit.FlatAppearance.BorderSize = 1;
-            this.btnExit.FlatAppearance.BorderColor = Color.FromArgb(MinCardW, MinCardW, MinCardW);
+            this.btnExit.FlatAppearance.BorderColor = Color.FromArgb(200, 200, 200);
             this.btnExit.Margin = new Padding(0, 0, 10, 0);
             this.btnExit.Height = 44;
             this.btnExit.Width = 120;
@@ -710,7 +710,7 @@ namespace FlashTool
             this.txtLog.Name = "txtLog";
             this.txtLog.BackColor = Color.White;
             this.txtLog.Font = new Font("Consolas", 9);
-            this.txtLog.ForeColor = Color.FromArgb(MinFlashPortScore, MinFlashPortScore, MinFlashPortScore);
+            this.txtLog.ForeColor = Color.FromArgb(40, 40, 40);
             this.txtLog.BorderStyle = BorderStyle.None;
             this.txtLog.ReadOnly = true;
             this.txtLog.ScrollBars = RichTextBoxScrollBars.Both;

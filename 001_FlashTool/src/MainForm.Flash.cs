@@ -287,10 +287,10 @@ namespace FlashTool
                 LogFlashCheckpoint("04", "PreparePortableEngineConfiguration terminé");
 
                 // At most two engine runs per session: the first run (attempt 0) and one full
-                // relaunch after an automatic reconnect. The guard "autoRecoveryAttempt < 1" below
-                // keeps a second recovery from starting, so the loop cannot spin.
+                // relaunch after an automatic reconnect. The guard on MaxAutomaticRecoveryAttempts
+                // below keeps a second recovery from starting, so the loop cannot spin.
                 int autoRecoveryAttempt = 0;
-                while (autoRecoveryAttempt <= 1)
+                while (autoRecoveryAttempt <= MaxAutomaticRecoveryAttempts)
                 {
                     using (var cmdRunner = new CmdDloaderRunner())
                     {
@@ -357,7 +357,7 @@ namespace FlashTool
                         // is never relaunched behind the user's back. The cancellation token alone
                         // is not enough, because the engine can exit with a failure before the
                         // token is observed.
-                        if (autoRecoveryAttempt < 1 &&
+                        if (autoRecoveryAttempt < MaxAutomaticRecoveryAttempts &&
                             !_flashStopRequested &&
                             ShouldAttemptAutomaticRecovery(executionInfo))
                         {
@@ -613,7 +613,7 @@ namespace FlashTool
             RefreshHeroProgressLayout();
             UpdateFlashUxState();
 
-            var reconnectResult = await WaitForStableFlashPortAsync(TimeSpan.FromSeconds(20));
+            var reconnectResult = await WaitForStableFlashPortAsync(TimeSpan.FromSeconds(AutomaticRecoveryReconnectTimeoutSeconds));
             if (!reconnectResult.success)
             {
                 AppendLog($"[AUTO-RECOVERY] Échec: {reconnectResult.reason}");
@@ -678,7 +678,7 @@ namespace FlashTool
                     }
 
                     // com is non-null here because TryPickBestPort returned true.
-                    var requiredTicks = _baselinePorts.ContainsKey(com!) ? 3 : 2;
+                    var requiredTicks = _baselinePorts.ContainsKey(com!) ? ExistingPortStableTicksRequired : NewPortStableTicksRequired;
                     if (stableTicks >= requiredTicks)
                         return (true, com, friendly, "OK");
                 }

@@ -73,7 +73,7 @@ namespace FlashTool
             bool isNewPort = !_baselinePorts.ContainsKey(com);
             // Example: a new port confirms on its second consecutive sighting, while a port
             // already in the baseline needs a third.
-            int requiredTicks = isNewPort ? 2 : 3;
+            int requiredTicks = isNewPort ? NewPortStableTicksRequired : ExistingPortStableTicksRequired;
 
             return _pendingComCandidateStableTicks >= requiredTicks;
         }

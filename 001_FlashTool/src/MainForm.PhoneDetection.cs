@@ -76,7 +76,7 @@ btnExportDiagnostic.Click += async (_, _) => await DoExportDiagnosticAsync();
             {
                 AutoPopDelay = 12000,
                 InitialDelay = 300,
-                ReshowDelay = MinCardW,
+                ReshowDelay = 200,
                 ShowAlways = true
             };
 
@@ -300,7 +300,7 @@ btnExportDiagnostic.Click += async (_, _) => await DoExportDiagnosticAsync();
             {
                 case UiBadgeState.Ok:
                     label.BackColor = Color.FromArgb(220, 245, 225);
-                    label.ForeColor = Color.FromArgb(Gap, 97, 41);
+                    label.ForeColor = Color.FromArgb(18, 97, 41);
                     break;
                 case UiBadgeState.Warn:
                     label.BackColor = Color.FromArgb(255, 243, 205);
@@ -594,8 +594,8 @@ btnExportDiagnostic.Click += async (_, _) => await DoExportDiagnosticAsync();
                 var candidateScore = GetFlashPortScore(kvp.Value);
                 var isNew = !_baselinePorts.ContainsKey(kvp.Key);
                 // The +15 only counts toward the threshold when new ports are preferred. A
-                // baseline port with score 50 stays below a threshold of 60, but a new port with
-                // score 50 reaches 65.
+                // baseline port with score 30 stays below MinFlashPortScore (40), but a new port with
+                // score 30 reaches 45.
                 if (preferNewPorts && isNew)
                     candidateScore += 15;
 

@@ -107,7 +107,7 @@ namespace FlashTool.Services
 
             _isRunning = false;
             // Stops future ticks, but a callback already running can still finish and publish.
-            _pollingTimer?.Change(-1, -1); // Disable timer without disposing (can restart later).
+            _pollingTimer?.Change(Timeout.Infinite, Timeout.Infinite); // Disable timer without disposing (can restart later).
 
             LogMessage?.Invoke("⏸️ Détection téléphone arrêtée.");
         }
