@@ -86,10 +86,10 @@ public sealed record AppPaths(
             return root;
         }
 
-        var startInfo = new DirectoryInfo(Path.GetFullPath(root));
+        var startDir = new DirectoryInfo(Path.GetFullPath(root));
         // Walks upward from the given folder so launching from a subfolder still finds the kit
         // root; the nearest matching ancestor wins.
-        for (DirectoryInfo? current = startInfo; current is not null; current = current.Parent)
+        for (DirectoryInfo? current = startDir; current is not null; current = current.Parent)
         {
             if (LooksLikeReleaseRoot(current.FullName))
             {

@@ -170,10 +170,10 @@ namespace FlashTool
             using var g = StepsTextBox.CreateGraphics();
             // Text is measured 20 pixels narrower than the box to leave room for the vertical
             // scrollbar and margins.
-            var lines = g.MeasureString(stepsText, StepsTextBox.Font, StepsTextBox.Width - 20);
+            var textSize = g.MeasureString(stepsText, StepsTextBox.Font, StepsTextBox.Width - 20);
             // The height is clamped to 120..280. A measured 300 gives 320, capped to 280, with
             // longer text scrolling. A measured 50 gives 70, raised to 120.
-            var newHeight = Math.Max(120, Math.Min(280, (int)lines.Height + 20));
+            var newHeight = Math.Max(120, Math.Min(280, (int)textSize.Height + 20));
             // Heights within 10 pixels of the current one are ignored, which avoids small resizes
             // of the auto-sized parent on every update.
             if (Math.Abs(StepsTextBox.Height - newHeight) > 10)

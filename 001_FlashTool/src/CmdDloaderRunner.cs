@@ -359,8 +359,8 @@ namespace FlashTool
                     ? "Voir les logs pour détails."
                     : errHeader;
                 // For unrecognized text, only code SW2276 is marked retryable.
-                var fatalCodeKnown = string.Equals(errorCode, "SW2276", StringComparison.OrdinalIgnoreCase);
-                return new FailInfo(errorCode, defaultMessage, fatalCodeKnown);
+                var isRetryableCode = string.Equals(errorCode, "SW2276", StringComparison.OrdinalIgnoreCase);
+                return new FailInfo(errorCode, defaultMessage, isRetryableCode);
             }
             catch
             {

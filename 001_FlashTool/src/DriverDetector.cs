@@ -86,8 +86,8 @@ public static class DriverDetector
                 // The TTL depends only on the flash result: a cached missing flash driver expires
                 // after 30 s so a fresh install is seen quickly, while a present one is reused for
                 // 5 minutes even if ADB is missing.
-                var TtlCache = _cacheValue.FlashDriversPresent ? PositiveCacheTtl : NegativeCacheTtl;
-                if (age < TtlCache)
+                var ttl = _cacheValue.FlashDriversPresent ? PositiveCacheTtl : NegativeCacheTtl;
+                if (age < ttl)
                     return _cacheValue;
             }
         }

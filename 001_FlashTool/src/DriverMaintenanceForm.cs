@@ -13,8 +13,8 @@ namespace FlashTool;
 /// </summary>
 public sealed class DriverMaintenanceForm : Form
 {
-    private const int W = 860;          // width of a full row
-    private const int CardW = (W - 10) / 2;
+    private const int RowWidth = 860; // width of a full row
+    private const int CardW = (RowWidth - 10) / 2;
 
     private readonly Func<Task<DriverMaintenanceViewModel>> _load;
     private readonly Dictionary<string, Func<Task>> _actions;
@@ -44,8 +44,8 @@ public sealed class DriverMaintenanceForm : Form
 
         Text = "Maintenance drivers";
         StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new Size(W + 50, 720);
-        MinimumSize = new Size(W + 66, 400);
+        ClientSize = new Size(RowWidth + 50, 720);
+        MinimumSize = new Size(RowWidth + 66, 400);
         BackColor = Color.FromArgb(243, 244, 246);
         Font = new Font("Segoe UI", 9f);
 
@@ -59,7 +59,7 @@ public sealed class DriverMaintenanceForm : Form
             Padding = new Padding(12)
         };
         Controls.Add(_content);
-        AddLabel(_content, "Chargement…", W, 30, Font, Color.Gray);
+        AddLabel(_content, "Chargement…", RowWidth, 30, Font, Color.Gray);
 
         Load += async (_, _) => await ReloadAsync();
     }
@@ -92,17 +92,17 @@ public sealed class DriverMaintenanceForm : Form
         foreach (var old in _content.Controls.Cast<Control>().ToList()) old.Dispose();
         _actionButtons.Clear();
 
-        AddLabel(_content, "Maintenance drivers - " + vm.MachineName, W, 32, new Font(Font.FontFamily, 14f, FontStyle.Bold), Color.FromArgb(20, 20, 24));
+        AddLabel(_content, "Maintenance drivers - " + vm.MachineName, RowWidth, 32, new Font(Font.FontFamily, 14f, FontStyle.Bold), Color.FromArgb(20, 20, 24));
 
-        var banner = AddBox(_content, W, 96, vm.BannerTone);
-        AddLabel(banner, vm.BannerTitle, W - 32, 44, new Font(Font.FontFamily, 11f, FontStyle.Bold), ToneColor(vm.BannerTone), 16, 8);
-        AddLabel(banner, vm.BannerDetail, W - 32, 36, Font, Color.FromArgb(60, 60, 66), 16, 54);
+        var banner = AddBox(_content, RowWidth, 96, vm.BannerTone);
+        AddLabel(banner, vm.BannerTitle, RowWidth - 32, 44, new Font(Font.FontFamily, 11f, FontStyle.Bold), ToneColor(vm.BannerTone), 16, 8);
+        AddLabel(banner, vm.BannerDetail, RowWidth - 32, 36, Font, Color.FromArgb(60, 60, 66), 16, 54);
 
         // Guide: title, detail and one box per step (three in practice).
-        var guide = AddBox(_content, W, 224, vm.GuideTone);
-        AddLabel(guide, vm.GuideTitle, W - 32, 22, bold, ToneColor(vm.GuideTone), 16, 8);
-        AddLabel(guide, vm.GuideDetail, W - 32, 38, Font, Color.FromArgb(60, 60, 66), 16, 32);
-        int stepW = (W - 52) / 3;
+        var guide = AddBox(_content, RowWidth, 224, vm.GuideTone);
+        AddLabel(guide, vm.GuideTitle, RowWidth - 32, 22, bold, ToneColor(vm.GuideTone), 16, 8);
+        AddLabel(guide, vm.GuideDetail, RowWidth - 32, 38, Font, Color.FromArgb(60, 60, 66), 16, 32);
+        int stepW = (RowWidth - 52) / 3;
         for (int i = 0; i < vm.GuideSteps.Count; i++)
         {
             var step = vm.GuideSteps[i];
@@ -118,16 +118,16 @@ public sealed class DriverMaintenanceForm : Form
             AddButton(box, step.ActionLabel, step.ActionTarget, step.ActionEnabled, step.IsCurrent, 8, 98, stepW - 16);
         }
 
-        AddLabel(_content, "Suggestions", W, 26, bold, Color.FromArgb(20, 20, 24));
+        AddLabel(_content, "Suggestions", RowWidth, 26, bold, Color.FromArgb(20, 20, 24));
         foreach (var s in vm.Suggestions)
         {
-            var box = AddBox(_content, W, 78, s.Tone);
-            AddLabel(box, s.Title, W - 230, 22, bold, ToneColor(s.Tone), 16, 8);
-            AddLabel(box, s.Detail, W - 230, 42, Font, Color.FromArgb(60, 60, 66), 16, 30);
-            AddButton(box, s.ActionLabel, s.ActionValue, true, s.Primary, W - 200, 24, 184);
+            var box = AddBox(_content, RowWidth, 78, s.Tone);
+            AddLabel(box, s.Title, RowWidth - 230, 22, bold, ToneColor(s.Tone), 16, 8);
+            AddLabel(box, s.Detail, RowWidth - 230, 42, Font, Color.FromArgb(60, 60, 66), 16, 30);
+            AddButton(box, s.ActionLabel, s.ActionValue, true, s.Primary, RowWidth - 200, 24, 184);
         }
 
-        AddLabel(_content, "Etat detaille", W, 26, bold, Color.FromArgb(20, 20, 24));
+        AddLabel(_content, "Etat detaille", RowWidth, 26, bold, Color.FromArgb(20, 20, 24));
         foreach (var c in vm.Cards)
         {
             var box = AddBox(_content, CardW, 214, c.Tone);

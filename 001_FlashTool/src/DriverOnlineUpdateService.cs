@@ -32,7 +32,7 @@ public sealed class DriverOnlineUpdateService
     /// Precedence: a reachable remote catalog replaces the local config entirely, and the local
     /// values are used only when the remote one is absent or fails.
     /// </summary>
-    public async Task<DriverOnlineCheckResult> CheckAsync(DriverVersionCheckResult installedVersion)
+    public async Task<DriverOnlineCheckResult> CheckAsync(DriverVersionCheckResult installedCheck)
     {
         var config = LoadConfig();
         if (!config.Enabled)
@@ -78,10 +78,10 @@ public sealed class DriverOnlineUpdateService
         }
 
         var installed = default(Version);
-        if (!string.IsNullOrWhiteSpace(installedVersion.InstalledVersion))
+        if (!string.IsNullOrWhiteSpace(installedCheck.InstalledVersion))
         {
             // A failed parse leaves installed null, which is handled by the next branch.
-            Version.TryParse(installedVersion.InstalledVersion, out installed);
+            Version.TryParse(installedCheck.InstalledVersion, out installed);
         }
 
         // An unknown installed version still reports an update as available, so the user gets a

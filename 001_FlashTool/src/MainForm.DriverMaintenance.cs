@@ -156,7 +156,7 @@ namespace FlashTool
             // when ADB drivers are present and some obsolete package exists, even if that package
             // is not an ADB one.
             bool adbObsolete = local.inventory.AdbDriversPresent && local.version.HasObsoletePackagesPresent;
-            string flashTitle = local.inventory.AdbDriversPresent
+            string adbStatus = local.inventory.AdbDriversPresent
                 ? adbObsolete ? "ADB ancien detecte" : "ADB present (optionnel)"
                 : "ADB absent (optionnel)";
 
@@ -229,7 +229,7 @@ namespace FlashTool
             cards.Add(new DriverMaintenanceCardViewModel(
                 "adb",
                 "Drivers ADB",
-                flashTitle,
+                adbStatus,
                 "ADB reste auxiliaire et ne bloque pas le flash.",
                 local.inventory.AdbDrivers.Reason,
                 adbObsolete ? DriverMaintenanceTone.Warning : local.inventory.AdbDriversPresent ? DriverMaintenanceTone.Info : DriverMaintenanceTone.Neutral));

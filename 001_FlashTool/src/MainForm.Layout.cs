@@ -171,7 +171,7 @@ namespace FlashTool
         /// most MaxCols and the card count), widths kept within MinCardW..MaxCardW and heights
         /// from CardAspect within MinCardH..MaxCardH; the grid is then centred.
         /// </summary>
-        private void ApplySelectV2Layout()
+        private void ApplySelectLayout()
         {
             if (panelSelectContent == null || flowModels == null)
                 return;

@@ -582,7 +582,7 @@ namespace FlashTool
         {
             try
             {
-                var foundationButtonExport = new TaskDialogButton("Exporter rapport", enabled: true, allowCloseDialog: true);
+                var buttonExport = new TaskDialogButton("Exporter rapport", enabled: true, allowCloseDialog: true);
                 var buttonOk = TaskDialogButton.OK;
                 
                 var result = TaskDialog.ShowDialog(
@@ -592,14 +592,14 @@ namespace FlashTool
                         Caption = "Assistance",
                         Heading = "Besoin d'aide ?",
                         Text = "Contactez votre revendeur Zalvevex ou le support Zalvevex.\n\nSite : zalvevex.com/support",
-                        Buttons = { foundationButtonExport, buttonOk },
+                        Buttons = { buttonExport, buttonOk },
                         Icon = TaskDialogIcon.Information
                     },
                     startupLocation: TaskDialogStartupLocation.CenterOwner);
 
                 // Only the export button triggers the export. The OK button and closing the dialog
                 // do nothing more.
-                if (result == foundationButtonExport)
+                if (result == buttonExport)
                     await DoExportDiagnosticAsync();
             }
             catch

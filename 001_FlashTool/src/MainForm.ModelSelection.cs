@@ -393,7 +393,7 @@ namespace FlashTool
 
                 flowModels.Controls.Add(card);
                 index++;
-                ApplySelectV2Layout();
+                ApplySelectLayout();
 
                 string imageUrl = Path.Combine("Assets", target.ImageUrl);
                 // Image loading is started without waiting, so adding a card never blocks on file

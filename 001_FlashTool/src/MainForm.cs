@@ -291,8 +291,8 @@ namespace FlashTool
 
             // Both the content panel and the form trigger a relayout, because the content panel
             // can change size without the form resizing.
-            panelSelectContent.Resize += (_, _) => ApplySelectV2Layout();
-            Resize += (_, _) => ApplySelectV2Layout();
+            panelSelectContent.Resize += (_, _) => ApplySelectLayout();
+            Resize += (_, _) => ApplySelectLayout();
 
             FlashTool.ProgressReporter.ReportProgress(50, "Configuration du mode...");
             ApplyMode();
@@ -372,13 +372,13 @@ namespace FlashTool
         {
             // Mode unique : interface standard
             this.Text = "Zalvevex Update Utility";
-            ToggleControl("btnExportDiagnostic", false);
-            ToggleControl("btnCopyLastResult", false);
-            ToggleControl("btnRelancerDetection", false);
-            ToggleControl("btnOpenLogs", false);
-            ToggleControl("lblComPort", false);
-            ToggleControl("lblSocInfo", false);
-            ToggleControl("lblFirmwarePath", false);
+            SetControlVisible("btnExportDiagnostic", false);
+            SetControlVisible("btnCopyLastResult", false);
+            SetControlVisible("btnRelancerDetection", false);
+            SetControlVisible("btnOpenLogs", false);
+            SetControlVisible("lblComPort", false);
+            SetControlVisible("lblSocInfo", false);
+            SetControlVisible("lblFirmwarePath", false);
         }
 
         private void UpdateWindowTitleFromManifest()
@@ -392,12 +392,12 @@ namespace FlashTool
             }
         }
 
-        private void ToggleControl(string name, bool? force = null)
+        private void SetControlVisible(string name, bool? visible = null)
         {
             // Searches all nested controls by name; a name with no match is silently ignored.
             var ctl = Controls.Find(name, true).FirstOrDefault();
             if (ctl != null)
-                ctl.Visible = force ?? false;
+                ctl.Visible = visible ?? false;
         }
 
         // ================== THEME & COULEURS DYNAMIQUES ==================

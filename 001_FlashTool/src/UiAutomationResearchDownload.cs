@@ -57,16 +57,16 @@ namespace FlashTool
 
             Click(load);
             var dialog = await WaitForAsync(() => FindProcessWindow(engine!, "#32770"));
-            var fileName = dialog == IntPtr.Zero ? IntPtr.Zero : FindChild(dialog, "Edit", null);
-            if (fileName == IntPtr.Zero)
+            var fileNameEdit = dialog == IntPtr.Zero ? IntPtr.Zero : FindChild(dialog, "Edit", null);
+            if (fileNameEdit == IntPtr.Zero)
                 return false;
 
-            SendMessage(fileName, WM_SETTEXT, IntPtr.Zero, pacPath);
-            var ok = GetDlgItem(dialog, IDOK);
-            if (ok == IntPtr.Zero)
+            SendMessage(fileNameEdit, WM_SETTEXT, IntPtr.Zero, pacPath);
+            var okButton = GetDlgItem(dialog, IDOK);
+            if (okButton == IntPtr.Zero)
                 return false;
 
-            Click(ok);
+            Click(okButton);
             return true;
         }
 

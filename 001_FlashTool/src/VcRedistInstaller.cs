@@ -42,7 +42,7 @@ public static class VcRedistInstaller
     }
 
     // Registry keys for the required Microsoft Visual C++ runtimes
-    private static readonly RuntimeRequirement[] RequiredRuntimeFamilies =
+    private static readonly RuntimeRequirement[] RequiredRuntimes =
     [
         new("VC++ 2010 x86", RuntimeFamily.Vc2010X86,
             @"SOFTWARE\Microsoft\VisualStudio\10.0\VC\VCRedist\x86", RegistryView.Registry32,
@@ -59,7 +59,7 @@ public static class VcRedistInstaller
 
     public static IReadOnlyList<string> GetMissingRequiredRuntimes()
     {
-        return RequiredRuntimeFamilies
+        return RequiredRuntimes
             .Where(requirement => requirement.Required && !CheckKey(requirement))
             .Select(requirement => requirement.Label)
             .ToArray();
@@ -155,7 +155,7 @@ public static class VcRedistInstaller
     {
         // The registry is read again on every call, so runtimes installed since the last check no
         // longer count as missing.
-        var missingFamilies = RequiredRuntimeFamilies
+        var missingFamilies = RequiredRuntimes
             .Where(requirement => requirement.Required && !CheckKey(requirement))
             .Select(requirement => requirement.Family)
             .Distinct()
