@@ -153,8 +153,7 @@ public static class DriverDetector
         // the external process.
         if (!infFlash.Present)
         {
-            var pnpFlash = CheckPnPUtilDrivers(IsFlashMatch, "flash");
-            flashFromStore = pnpFlash;
+            flashFromStore = CheckPnPUtilDrivers(IsFlashMatch, "flash");
         }
         else
         {

@@ -4,7 +4,6 @@ using System.Text;
 using System.Drawing;
 using System.Net.Http;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace FlashTool;
 

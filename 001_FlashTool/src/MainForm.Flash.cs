@@ -317,8 +317,7 @@ namespace FlashTool
                         // Resolved for every attempt, so after recovery the relaunch uses the
                         // newly detected port, not the one that was lost.
                         string? portArg = ResolvePortArgumentBeforeFlash();
-                        const string stepCmdPrepare = "06";
-                        LogFlashCheckpoint(stepCmdPrepare,
+                        LogFlashCheckpoint("06",
                             $"Avant RunAsync | Port={portArg ?? "AUTO"} | Firmware={Path.GetFileName(_downloadedFirmwarePath!)} | Engine={_paths.EngineLabel} | Tentative={autoRecoveryAttempt + 1}");
                         await cmdRunner.RunAsync(
                             _paths.CmdDloaderExe,

@@ -405,7 +405,7 @@ namespace FlashTool
             try
             {
                 using var dialog = new OpenFileDialog { Filter = filter };
-                if (dialog.ShowDialog(_editorWindow ?? (IWin32Window)this) != DialogResult.OK)
+                if (dialog.ShowDialog(_editorWindow ?? this) != DialogResult.OK)
                     return "";
 
                 string fileName = (newName ?? Path.GetFileNameWithoutExtension(dialog.FileName)) + Path.GetExtension(dialog.FileName);

@@ -282,7 +282,6 @@ namespace FlashTool
 
             UpdateSelectSubtitle(_currentManifest.Targets);
 
-            string integrityMsg = verificationMessage;
             Color integrityColor;
             Color integrityBackColor;
             if (integrityVerified)
@@ -303,7 +302,7 @@ namespace FlashTool
             {
                 _lblSignatureStatus = new Label
                 {
-                    Text = integrityMsg,
+                    Text = verificationMessage,
                     ForeColor = integrityColor,
                     BackColor = integrityBackColor,
                     Font = new Font(Font.FontFamily, 8.5f, FontStyle.Regular),
@@ -317,7 +316,7 @@ namespace FlashTool
             }
             else
             {
-                _lblSignatureStatus.Text = integrityMsg;
+                _lblSignatureStatus.Text = verificationMessage;
                 _lblSignatureStatus.ForeColor = integrityColor;
                 _lblSignatureStatus.BackColor = integrityBackColor;
             }

@@ -386,9 +386,7 @@ namespace FlashTool
             // A missing or blank manifest title leaves the current window title set by ApplyMode.
             if (_currentManifest?.Title != null && !string.IsNullOrWhiteSpace(_currentManifest.Title))
             {
-                string baseTitle = _currentManifest.Title;
-                string version = "";
-                this.Text = $"{baseTitle}{version}";
+                this.Text = _currentManifest.Title;
             }
         }
 

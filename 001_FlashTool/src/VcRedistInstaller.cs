@@ -239,13 +239,13 @@ public static class VcRedistInstaller
                     {
                         // A 3010 or 1638 result adds a note to the message. A plain success adds
                         // nothing.
-                        string status = proc.ExitCode == 3010 ? " (redémarrage recommandé)" : (proc.ExitCode == 1638 ? " (déjà présent)" : "");
+                        string status = ec == 3010 ? " (redémarrage recommandé)" : (ec == 1638 ? " (déjà présent)" : "");
                         onProgress(new InstallProgress(currentStep, totalSteps, "Composant prêt" + status + "."));
                         anySuccess = true;
                     }
                     else
                     {
-                        onProgress(new InstallProgress(currentStep, totalSteps, $"Une étape a retourné le code {proc.ExitCode}."));
+                        onProgress(new InstallProgress(currentStep, totalSteps, $"Une étape a retourné le code {ec}."));
                     }
                 }
                 finally
