@@ -73,7 +73,7 @@ public static class FailClassifier
         }
         catch { }
 
-        // Fallback: rule-based from HTTP code only
+        // Fallback: rule-based from the FAIL code only
         if (code == 262)
         {
             // Without an IMEI in the name, the phone is assumed never to have been seen, which

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace FlashTool;
 
 /// <summary>
-/// Surveille <log>\YYYY-MM-DD\ pendant une passe de flash : chaque fichier créé APRÈS le début
+/// Surveille <log>\yyyy_MM_dd\ pendant une passe de flash : chaque fichier créé APRÈS le début
 /// du run = un port sorti (résultat). PASS_IMEI{imei}...COM{n}...zip → réussite ;
 /// FAIL(...).zip → échec. Événement dès le premier fichier du run
 /// (= le flasheur a démarré) → passage de l'état "Préparation" à "En cours".

@@ -107,7 +107,7 @@ namespace FlashTool
             this.panelDetails.SuspendLayout();
 
             // ================================================================
-            // PANEL SELECT (Maquette A : header compact + grille)
+            // PANEL SELECT (header compact + grille)
             // ================================================================
             this.panelSelect.Dock = DockStyle.Fill;
             this.panelSelect.AutoScroll = true;
@@ -257,7 +257,7 @@ namespace FlashTool
             this.panelDriversStatusBar.TabIndex = 0;
 
             // ================================================================
-            // PANEL FLASH (Maquette A : header modèle + stepper + hero card)
+            // PANEL FLASH (header modèle + stepper + hero card)
             // ================================================================
             this.panelFlash.Dock = DockStyle.Fill;
             this.panelFlash.AutoScroll = false;
@@ -759,7 +759,7 @@ namespace FlashTool
             this.panelStatusBar.Visible = false;
 
             // ================================================================
-            // Controles supplementaires (non heberges dans maquette)
+            // Controles supplementaires (caches)
             // ================================================================
             this.lblAssistantTitle.Visible = false;
 

@@ -185,8 +185,8 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// Adds IMEI and COM only when they are present. For example, "OK", "", "COM5" gives "OK | COM:
-    /// 5"; here that means "OK | COM: COM5".
+    /// Adds IMEI and COM only when they are present. For example, "OK", "", "COM5" gives
+    /// "OK | COM: COM5".
     /// </summary>
     private static string BuildLastResultText(string summary, string imei, string com)
     {

@@ -19,7 +19,7 @@ namespace FlashTool
 {
     public partial class MainForm : Form
     {
-        // ================= EVENTS (rebranché wizard) =================
+        // ================= EVENTS =================
         private void InitializeEventHandlers()
         {
             btnBackToSelect.Click += (_, _) => GoToSelectScreen();
@@ -52,11 +52,11 @@ btnExportDiagnostic.Click += async (_, _) => await DoExportDiagnosticAsync();
                 ShowHelpDialog();
             };
 
-            // Step 2 action buttons
+            // Action buttons
             btnDetectPhone.Click += async (_, _) => await HandleDetectPhoneOrUsbRebootAsync();
             btnCopyLastResult.Click += (_, _) => CopyLastResult();
 
-            // Step 4 result buttons
+            // Result buttons
             btnDone.Click += async (_, _) => await HandleDoneOrRetryAsync();
             btnExit.Click += (_, _) => Application.Exit();
 

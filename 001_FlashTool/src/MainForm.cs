@@ -124,7 +124,7 @@ namespace FlashTool
         private WebView2? _splashEditorWebView;
         private Button? _btnEditSplash;
 
-        // État d'affichage V2.6 : cache et re-render des cartes cibles.
+        // État d'affichage : cache et re-render des cartes cibles.
         private TargetsManifest _currentManifest = new TargetsManifest();
         /// <summary>
         /// Port names are compared without regard to case, so "COM3" and "com3" map to the same

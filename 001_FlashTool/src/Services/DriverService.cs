@@ -24,7 +24,7 @@ namespace FlashTool.Services
         /// Null when no Drivers folder holding at least one .inf exists; InstallAsync then
         /// publishes Failed instead of throwing.
         /// </summary>
-        private readonly string? _driversFolder; // ✅ Auto-resolved in ctor
+        private readonly string? _driversFolder; // Auto-resolved in ctor
         /// <summary>
         /// Static, so one logger set here is shared by every instance.
         /// </summary>
@@ -43,7 +43,7 @@ namespace FlashTool.Services
         private DriverState _lastSeen = new(DriverStatus.Unknown, null, DateTimeOffset.UtcNow);
         private DriverState _published = new(DriverStatus.Unknown, null, DateTimeOffset.UtcNow);
 
-        // ✅ INSTALLATION SERIALIZATION
+        // INSTALLATION SERIALIZATION
         private readonly SemaphoreSlim _installLock = new(1, 1);
 
         // error throttling
@@ -53,7 +53,7 @@ namespace FlashTool.Services
         public event EventHandler<DriverState>? StateChanged;
 
         /// <summary>
-        /// ✅ Configure optional telemetry logging for driver installation failures.
+        /// Configure optional telemetry logging for driver installation failures.
         /// Called by MainWindow to wire telemetry service.
         /// </summary>
         public static void SetTelemetryLogger(Action<string>? logger)
@@ -73,7 +73,7 @@ namespace FlashTool.Services
             // default 1 a new status must be seen on two consecutive ticks.
             _stableThreshold = Math.Max(0, stableThreshold);
 
-            // ✅ DEFENSIVE: Resolve driversFolder internally (no null arg possible)
+            // DEFENSIVE: Resolve driversFolder internally (no null arg possible)
             var resolvedBaseDir = baseDir ?? AppContext.BaseDirectory;
             // Resolved once here; files added to the folder later are not picked up unless they
             // were already enough to make the folder qualify.
@@ -81,7 +81,7 @@ namespace FlashTool.Services
         }
 
         /// <summary>
-        /// Single check + publish (Res 2).
+        /// Single check + publish.
         /// </summary>
         public Task RefreshAsync(CancellationToken ct = default)
         {
@@ -112,7 +112,7 @@ namespace FlashTool.Services
             await _installLock.WaitAsync(ct);
             try
             {
-                // ✅ GUARD: Skip install if already present (unless forced for repair)
+                // GUARD: Skip install if already present (unless forced for repair)
                 if (!force && DetectOnce().Status == DriverStatus.Installed)
                 {
                     // Every early exit reports 100 so a progress bar always reaches completion,
@@ -122,7 +122,7 @@ namespace FlashTool.Services
                     return;
                 }
 
-                // ✅ GUARD: Fallback dir resolution failed in ctor
+                // GUARD: Fallback dir resolution failed in ctor
                 if (_driversFolder == null)
                 {
                     PublishInstallState(DriverStatus.Failed,
@@ -163,7 +163,7 @@ namespace FlashTool.Services
                 int successCount = 0;
                 int failCount = 0;
 
-                // ✅ Global timeout: All installations should complete within 8 minutes
+                // Global timeout: All installations should complete within 8 minutes
                 using var ctsGlobalTimeout = new CancellationTokenSource(TimeSpan.FromMinutes(8));
                 // Cancelling either the caller's token or the 8-minute timeout stops the loop
                 // before the next INF, throwing OperationCanceledException out of InstallAsync.
@@ -183,7 +183,7 @@ namespace FlashTool.Services
                     // A single INF failure is counted and reported but does not stop the rest.
                     try
                     {
-                        // ✅ Per-INF MANDATORY timeout: 90s per driver
+                        // Per-INF MANDATORY timeout: 90s per driver
                         var success = await InstallInfAsync(infPath, ctsLinked.Token);
                         if (success)
                         {
@@ -231,7 +231,7 @@ namespace FlashTool.Services
         }
 
         /// <summary>
-        /// Start periodic detection loop (Res 3).
+        /// Start periodic detection loop.
         /// </summary>
         public void Start()
         {
@@ -261,7 +261,7 @@ namespace FlashTool.Services
         }
 
         /// <summary>
-        /// Stop polling loop (Res 3.2).
+        /// Stop polling loop.
         /// </summary>
         public void Stop()
         {
@@ -383,7 +383,7 @@ namespace FlashTool.Services
         {
             var windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 
-            // ✅ CRITICAL: If x86 process on Win64 OS, prefer Sysnative (pnputil lives there)
+            // CRITICAL: If x86 process on Win64 OS, prefer Sysnative (pnputil lives there)
             if (!Environment.Is64BitProcess && Environment.Is64BitOperatingSystem)
             {
                 var sysnativePath = Path.Combine(windowsFolder, "Sysnative", "pnputil.exe");
@@ -409,7 +409,7 @@ namespace FlashTool.Services
         }
 
         /// <summary>
-        /// ✅ Helper: Truncate string to max chars.
+        /// Helper: Truncate string to max chars.
         /// Used for logging stdout/stderr without exploding telemetry.
         /// </summary>
         private static string Truncate(string? s, int maxChars)
@@ -428,7 +428,7 @@ namespace FlashTool.Services
         }
 
         /// <summary>
-        /// ✅ ASYNC installation with MANDATORY TIMEOUT per INF driver.
+        /// ASYNC installation with MANDATORY TIMEOUT per INF driver.
         /// Uses pnputil.exe with ADMIN CHECK + Async process management.
         /// 
         /// Per-INF timeout: 90 seconds max. Process killed if timeout expires (releases semaphore).
@@ -457,7 +457,7 @@ namespace FlashTool.Services
             if (string.IsNullOrWhiteSpace(infPath) || !File.Exists(infPath))
                 return false;
 
-            // ✅ Pre-check: pnputil requires admin privileges to install drivers
+            // Pre-check: pnputil requires admin privileges to install drivers
             if (!IsRunningAsAdmin())
                 return false;
 
@@ -482,11 +482,11 @@ namespace FlashTool.Services
                 if (!proc.Start())
                     return false;
 
-                // ✅ CONCURRENT: Start output capture tasks immediately (NO DEADLOCK)
+                // CONCURRENT: Start output capture tasks immediately (NO DEADLOCK)
                 var stdoutTask = proc.StandardOutput.ReadToEndAsync();
                 var stderrTask = proc.StandardError.ReadToEndAsync();
 
-                // ✅ MANDATORY: Per-INF timeout 90s (pnputil typically < 5s, extra margin safe)
+                // MANDATORY: Per-INF timeout 90s (pnputil typically < 5s, extra margin safe)
                 var pnptimeout = TimeSpan.FromSeconds(90);
                 using var ctsTimeout = new CancellationTokenSource(pnptimeout);
                 using var ctsLinked = CancellationTokenSource.CreateLinkedTokenSource(ct, ctsTimeout.Token);
@@ -500,7 +500,7 @@ namespace FlashTool.Services
                 }
                 catch (OperationCanceledException)
                 {
-                    // ✅ CANCELLATION/TIMEOUT: Kill process and return false
+                    // CANCELLATION/TIMEOUT: Kill process and return false
                     try
                     {
                         if (!proc.HasExited)
@@ -522,16 +522,16 @@ namespace FlashTool.Services
                     return false;
                 }
 
-                // ✅ POST-EXIT SYNC: Wait for output tasks to complete (all buffered output captured)
+                // POST-EXIT SYNC: Wait for output tasks to complete (all buffered output captured)
                 await Task.WhenAll(stdoutTask, stderrTask);
 
                 var stdout = await stdoutTask;
                 var stderr = await stderrTask;
 
-                // ✅ DETECT: Exit code 0 (success), 259 (no more items) or 3010 (success requiring reboot)
+                // DETECT: Exit code 0 (success), 259 (no more items) or 3010 (success requiring reboot)
                 bool success = (proc.ExitCode == 0 || proc.ExitCode == 259 || proc.ExitCode == 3010);
 
-                // ✅ TELEMETRY: If failed, pass pnputil output + exit code to the telemetry hook
+                // TELEMETRY: If failed, pass pnputil output + exit code to the telemetry hook
                 if (!success)
                 {
                     // Truncate output to 8KB each to avoid telemetry explosion
