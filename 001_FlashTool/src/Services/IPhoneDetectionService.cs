@@ -1,21 +1,5 @@
 using System;
 
-/// <summary>
-/// Declared outside the namespace, so it lives in the global namespace.
-/// </summary>
-public enum PhoneDetectStatus
-{
-    Unknown,
-    NotDetected,
-    Detected,
-    /// <summary>
-    /// Recovery and Fastboot are never produced by the detection code shown; only Detected and
-    /// NotDetected are.
-    /// </summary>
-    Recovery,
-    Fastboot
-}
-
 namespace FlashTool.Services
 {
     /// <summary>
