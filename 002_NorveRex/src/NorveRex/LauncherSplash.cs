@@ -7,7 +7,7 @@ using System.Drawing;
 namespace NorveRex;
 
 /// <summary>
-/// Splash screen leve (WinForms) exibida enquanto o WPF inicializa.
+/// Splash screen leve (WinForms) exibida enquanto a aplicação principal inicializa.
 /// </summary>
 public sealed class LauncherSplash : Form
 {
@@ -261,7 +261,7 @@ public sealed class LauncherSplash : Form
     private static string ResolveContentRoot()
     {
         var launcherDir = AppContext.BaseDirectory;
-        var nested = Path.Combine(launcherDir, "app");
+        var nested = Path.Combine(launcherDir, Program.AppSubdirectory);
         // Chooses app when the folder exists, unlike Program, which also checks for the
         // executable.
         return Directory.Exists(nested) ? nested : launcherDir;

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace NorveRex;
 
 /// <summary>
-/// Launcher leve: mostra splash durante o arranque do WPF e garante o runtime .NET Desktop 8.
+/// Launcher leve: mostra splash durante o arranque da aplicação principal e garante o runtime .NET Desktop 8.
 /// </summary>
 internal static class Program
 {
@@ -32,7 +32,7 @@ internal static class Program
     {
         ApplicationConfiguration.Initialize();
 
-        // Splash visivel antes de iniciar o WPF
+        // Splash visivel antes de iniciar a aplicação principal
         var splash = new LauncherSplash();
         splash.Show();
         // Pumps pending paint messages so the splash appears before the message loop starts.
@@ -104,7 +104,7 @@ internal static class Program
                 WorkingDirectory = appDir
             });
 
-            // Espera sinal do WPF (max 120s)
+            // Espera sinal da aplicação principal (max 120s)
             readyEvent.WaitOne(TimeSpan.FromSeconds(120));
 
             // Fecha o splash na thread UI
@@ -129,12 +129,12 @@ internal static class Program
     /// <summary>
     /// Checks runtime-only files, because the launcher's own apphost exists in both build kinds.
     /// </summary>
-    private static bool IsSelfContainedDeployment(string baseDir)
+    private static bool IsSelfContainedDeployment(string appDir)
     {
         // Na versão self-contained, os ficheiros do runtime estão na própria pasta.
         // Usamos apenas ficheiros específicos do runtime, não o bootstrapper deste launcher.
-        return File.Exists(Path.Combine(baseDir, "hostfxr.dll"))
-            || File.Exists(Path.Combine(baseDir, "coreclr.dll"));
+        return File.Exists(Path.Combine(appDir, "hostfxr.dll"))
+            || File.Exists(Path.Combine(appDir, "coreclr.dll"));
     }
 
     /// <summary>
@@ -149,11 +149,11 @@ internal static class Program
             return nested;
         }
 
-        // Compatibilidade com build antigo em que o WPF estava na mesma pasta.
+        // Compatibilidade com build antigo em que a aplicação principal estava na mesma pasta.
         return launcherDir;
     }
 
-    private static async Task<bool> EnsureWindowsDesktopRuntimeAsync(string baseDir, LauncherSplash splash)
+    private static async Task<bool> EnsureWindowsDesktopRuntimeAsync(string appDir, LauncherSplash splash)
     {
         // Already installed means no installer run and no elevation prompt.
         if (IsWindowsDesktopRuntimeInstalled())
@@ -161,7 +161,7 @@ internal static class Program
             return true;
         }
 
-        var installerPath = FindBundledWindowsDesktopInstaller(baseDir);
+        var installerPath = FindBundledWindowsDesktopInstaller(appDir);
         if (string.IsNullOrWhiteSpace(installerPath))
         {
             splash.BeginInvoke(() =>
@@ -189,7 +189,7 @@ internal static class Program
                 Arguments = "/install /quiet /norestart",
                 UseShellExecute = true,
                 Verb = "runas",
-                WorkingDirectory = Path.GetDirectoryName(installerPath) ?? baseDir
+                WorkingDirectory = Path.GetDirectoryName(installerPath) ?? appDir
             };
 
             using var process = Process.Start(startInfo)
@@ -258,9 +258,9 @@ internal static class Program
                 && name.StartsWith(WindowsDesktopRuntimePrefix, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static string? FindBundledWindowsDesktopInstaller(string baseDir)
+    private static string? FindBundledWindowsDesktopInstaller(string appDir)
     {
-        var toolsDir = Path.Combine(baseDir, "tools");
+        var toolsDir = Path.Combine(appDir, "tools");
         if (!Directory.Exists(toolsDir))
         {
             return null;
